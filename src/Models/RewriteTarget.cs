@@ -1,0 +1,7 @@
+namespace Quavimex.Models;
+
+public enum PreservedFormat
+{
+    Html,
+    Markdown
+}

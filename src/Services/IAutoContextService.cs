@@ -1,0 +1,8 @@
+using Quavimex.Models;
+
+namespace Quavimex.Services;
+
+public interface IAutoContextService
+{
+    Task<RewriteSourceContext?> EnrichAsync(RewriteSourceContext? sourceContext, IntPtr targetWindow);
+}

@@ -1,0 +1,8 @@
+using Quavimex.Models;
+
+namespace Quavimex.Services;
+
+public interface IMemoryLearningService
+{
+    Task OfferAfterDeliveryAsync(MemoryCorrection correction);
+}

@@ -1,0 +1,10 @@
+using NAudio.Wave;
+using System.Text.Json;
+
+namespace Quavimex.Models;
+
+public enum VoiceResultMode
+{
+    Rewrite,
+    TranscriptOnly
+}
