@@ -7,18 +7,8 @@ public enum RewriteOptionKind
     Auto
 }
 
-public enum RewriteReasoningEffort
-{
-    LunaLow,
-    LunaMedium,
-    TerraLow,
-    TerraMedium
-}
-
 public enum RewriteCoachingHintKind
 {
     RememberTarget,
     InstantRewrite
 }
-
-public readonly record struct RewriteCoachingHint(RewriteCoachingHintKind Kind);

@@ -7,11 +7,6 @@ public enum RewriteDiffRunKind
     Inserted
 }
 
-public record RewriteDiffRun(
-    string Text,
-    RewriteDiffRunKind Kind
-);
-
 public enum RewriteFeedbackEvent
 {
     Accepted,

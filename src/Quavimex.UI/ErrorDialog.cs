@@ -49,7 +49,7 @@ namespace Quavimex.UI
             messagePanel.Children.Add(UiPalette.TextBlock(
                 "Something needs attention", 24, FontWeight.SemiBold));
             messagePanel.Children.Add(UiPalette.TextBlock(
-                Message, 14, brush: UiPalette.MutedText));
+                Message, 14, foreground: UiPalette.MutedText));
             grid.Children.Add(messagePanel);
 
             var actions = new StackPanel

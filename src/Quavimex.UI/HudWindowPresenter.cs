@@ -53,7 +53,7 @@ namespace Quavimex.UI
             public int Y;
         }
 
-        public static void ConfigureHud(Window window, int width, int height, bool noActivate)
+        public static void ConfigureHud(Window window, int width, int height, bool noActivate = true)
         {
             SetWindowIcon(window);
             window.Width = width;
@@ -65,21 +65,21 @@ namespace Quavimex.UI
             window.Background = UiPalette.Surface;
         }
 
-        public static void ConfigureDialog(Window window, int width, int height, bool topMost)
+        public static void ConfigureDialog(Window window, int width, int height, bool topMost = false, bool resizable = true)
         {
             SetWindowIcon(window);
             window.Width = width;
             window.Height = height;
             window.MinWidth = Math.Min(width, 640);
             window.MinHeight = Math.Min(height, 420);
-            window.CanResize = true;
+            window.CanResize = resizable;
             window.Topmost = topMost;
             window.ShowInTaskbar = true;
             window.WindowDecorations = WindowDecorations.Full;
             window.Background = UiPalette.WindowBackground;
         }
 
-        public static void PresentNearTop(Window window, int width, int height, bool activate)
+        public static void PresentNearTop(Window window, int width, int height, bool activate = false)
         {
             var cursor = System.Windows.Forms.Cursor.Position;
             var workingArea = System.Windows.Forms.Screen.FromPoint(cursor).WorkingArea;
@@ -120,7 +120,7 @@ namespace Quavimex.UI
             PresentAt(window, x, y, width, height, activate: true, scale);
         }
 
-        public static void BringToFront(Window window, bool activate)
+        public static void BringToFront(Window window, bool activate = false)
         {
             if (!window.IsVisible)
                 window.Show();

@@ -47,7 +47,7 @@ namespace Quavimex.UI
             _titleText = UiPalette.TextBlock(string.Empty, 13, FontWeight.SemiBold);
             _titleText.TextWrapping = TextWrapping.NoWrap;
             _titleText.TextTrimming = TextTrimming.CharacterEllipsis;
-            _messageText = UiPalette.TextBlock(string.Empty, 12, brush: UiPalette.MutedText);
+            _messageText = UiPalette.TextBlock(string.Empty, 12, foreground: UiPalette.MutedText);
             _messageText.TextWrapping = TextWrapping.NoWrap;
             _messageText.TextTrimming = TextTrimming.CharacterEllipsis;
             _window = new Window { Title = "Instant rewrite status" };

@@ -86,7 +86,7 @@ public sealed class MemorySettingsPanel
         _exportButton.Click += async (_, _) => await ExportAsync();
 
         _rulesHost = new StackPanel { Spacing = 10 };
-        _status = UiPalette.TextBlock(string.Empty, 13, color: UiPalette.MutedText);
+        _status = UiPalette.TextBlock(string.Empty, 13, foreground: UiPalette.MutedText);
         _status.TextWrapping = TextWrapping.Wrap;
 
         View = BuildView();
@@ -214,7 +214,7 @@ public sealed class MemorySettingsPanel
             Children =
             {
                 UiPalette.TextBlock("Learning & privacy", 18, FontWeight.SemiBold),
-                UiPalette.TextBlock("Only deliberate edits can become rules. Correction text is processed temporarily and is never stored by Memory.", 13, color: UiPalette.MutedText),
+                UiPalette.TextBlock("Only deliberate edits can become rules. Correction text is processed temporarily and is never stored by Memory.", 13, foreground: UiPalette.MutedText),
                 Field("Learning mode", _modePicker),
                 Field("Learning behaviour", _activationPicker, "Suggest asks before saving each rule. Learn automatically saves privacy-safe rules without a dialog."),
                 _workspaceContribution
@@ -286,7 +286,7 @@ public sealed class MemorySettingsPanel
                     ? "Nothing remembered yet. Repeated safe corrections can create a personal rule."
                     : "Nothing remembered yet. Edit a generated result and Quavimex can suggest your first rule.",
                 13,
-                color: UiPalette.MutedText));
+                foreground: UiPalette.MutedText));
             return;
         }
 
@@ -295,7 +295,7 @@ public sealed class MemorySettingsPanel
         var filteredWorkspace = Filtered(_workspaceRules);
         if (filteredPersonal.Count == 0 && filteredWorkspace.Count == 0)
         {
-            _rulesHost.Children.Add(UiPalette.TextBlock("No rules match this search.", 13, color: UiPalette.MutedText));
+            _rulesHost.Children.Add(UiPalette.TextBlock("No rules match this search.", 13, foreground: UiPalette.MutedText));
             return;
         }
 
@@ -336,7 +336,7 @@ public sealed class MemorySettingsPanel
         }
         else
         {
-            actions.Children.Add(UiPalette.TextBlock("Managed by workspace", 12, color: UiPalette.MutedText));
+            actions.Children.Add(UiPalette.TextBlock("Managed by workspace", 12, foreground: UiPalette.MutedText));
         }
 
         var content = new StackPanel
@@ -346,7 +346,7 @@ public sealed class MemorySettingsPanel
             {
                 UiPalette.TextBlock(rule.Instruction, 14, FontWeight.SemiBold),
                 UiPalette.TextBlock($"{Capitalize(rule.Type)} · {ScopeLabel(rule.Scope)} · {(rule.IsAutomatic ? "Soft automatic" : "Confirmed rule")} · "
-                    + $"Version {rule.Version} · Applied {rule.ApplicationCount} times", 12, color: UiPalette.MutedText)
+                    + $"Version {rule.Version} · Applied {rule.ApplicationCount} times", 12, foreground: UiPalette.MutedText)
             }
         };
 
@@ -550,7 +550,7 @@ public sealed class MemorySettingsPanel
             Children = { UiPalette.TextBlock(label, 13, FontWeight.SemiBold) }
         };
         if (hint is not null)
-            stack.Children.Add(UiPalette.TextBlock(hint, 12, color: UiPalette.MutedText));
+            stack.Children.Add(UiPalette.TextBlock(hint, 12, foreground: UiPalette.MutedText));
         stack.Children.Add(control);
         return stack;
     }

@@ -208,7 +208,7 @@ public class App : Application
                 }
                 else
                 {
-                    _notifyIconService.ShowBackgroundRunningNotification(persistIfMissingNotificationPermission: false);
+                    _notifyIconService.ShowBackgroundRunningNotification(force: false);
                 }
             }
         }
@@ -319,7 +319,7 @@ public class App : Application
 
         if (url.Equals("quavimex://tray/background-running", StringComparison.OrdinalIgnoreCase))
         {
-            _notifyIconService?.ShowBackgroundRunningNotification(persistIfMissingNotificationPermission: true);
+            _notifyIconService?.ShowBackgroundRunningNotification(force: true);
         }
     }
 
@@ -440,7 +440,7 @@ public class App : Application
 
     private async Task RegisterHotkeyWithRetryAsync(AppHotkeyAction action, HotkeyConfig hotkey, string description)
     {
-        if (hotkey.Key == Key.None || hotkey.Modifiers == ModifierKeys.None)
+        if (hotkey.Key == Keys.None || hotkey.Modifiers == ModifierKeys.None)
         {
             await RunOnUiThreadAsync(() => _hotkeyService?.UnregisterHotkey(action));
             return;

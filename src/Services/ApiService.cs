@@ -16,7 +16,7 @@ public class ApiService : IApiService
     private readonly HttpClient _httpClient;
     private readonly IAuthenticationService _authService;
     private readonly ISettingsService _settingsService;
-    private const string BaseUrl = "https://quavimex.example";
+    private static readonly string BaseUrl = ServerOrigin.Resolve("https://quavimex.example");
     private const string EnhanceEndpoint = "/api/v2/enhance";
     private const string RewritesEndpoint = "/api/v2/rewrites";
     private const string ClientEventsEndpoint = "/api/v2/client-events";

@@ -8,11 +8,11 @@ public interface IPromptService
     bool IsRefreshing { get; }
     DateTime? LastSuccessfulRefreshUtc { get; }
     Task<List<Prompt>> GetAllPromptsAsync();
-    List<(string id, string name, bool isLocked)> GetAllPrompts();
-    List<Prompt> GetCustomPrompts();
+    List<(string Id, string Title, bool IsDefault)> GetAllPrompts();
+    IReadOnlyList<Prompt> GetCustomPrompts();
     Task<Prompt?> CreatePromptAsync(string title, string instructions);
     Task<Prompt?> UpdatePromptAsync(Prompt prompt, string title, string instructions);
-    Task<bool> DeletePromptAsync(Prompt prompt);
+    Task DeletePromptAsync(Prompt prompt);
     List<Workflow> GetAllWorkflows();
     List<RewriteOption> GetAllRewriteOptions();
     RewriteOption GetSelectedRewriteOption(string writingStyle, string selectedWorkflowId);

@@ -49,12 +49,12 @@ internal static class UiPalette
         Child = child,
     };
 
-    public static TextBlock TextBlock(string text, double size = 14, FontWeight weight = default, IBrush? brush = null) => new()
+    public static TextBlock TextBlock(string text, double size = 14, FontWeight weight = default, IBrush? foreground = null) => new()
     {
         Text = text,
         FontSize = size,
         FontWeight = weight == default ? FontWeight.Normal : weight,
-        Foreground = brush ?? Text,
+        Foreground = foreground ?? Text,
         TextWrapping = TextWrapping.Wrap,
     };
 

@@ -247,7 +247,7 @@ public sealed class PromptsManagerPanel
             return;
         }
 
-        var draft = await PromptEditorDialog.ShowAsync(editing: false);
+        var draft = await PromptEditorDialog.ShowAsync(isEditing: false, string.Empty, string.Empty);
         if (draft is null)
         {
             return;
@@ -263,7 +263,7 @@ public sealed class PromptsManagerPanel
             return;
         }
 
-        var draft = await PromptEditorDialog.ShowAsync(editing: true, prompt.Title, prompt.PromptText);
+        var draft = await PromptEditorDialog.ShowAsync(isEditing: true, prompt.Title, prompt.PromptText);
         if (draft is null)
         {
             return;
@@ -289,7 +289,7 @@ public sealed class PromptsManagerPanel
             return;
         }
 
-        await RunAsync(() => _promptService.RefreshPromptsAsync(forceRefresh: true), "Prompts refreshed.", "Could not refresh prompts");
+        await RunAsync(() => _promptService.RefreshPromptsAsync(force: true), "Prompts refreshed.", "Could not refresh prompts");
     }
 
     private async Task RunAsync(Func<Task> operation, string successMessage, string failurePrefix)

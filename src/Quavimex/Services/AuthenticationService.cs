@@ -55,7 +55,7 @@ namespace Quavimex.Services
 
             try
             {
-                var url = "https://app.example/auth/desktop?platform=windows"
+                var url = ServerOrigin.Resolve("https://app.example/auth/desktop?platform=windows")
                     + $"&code_challenge={challenge}&state={state}";
                 Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                 LoginStarted?.Invoke(this, EventArgs.Empty);
@@ -64,7 +64,7 @@ namespace Quavimex.Services
             }
             catch (Exception)
             {
-                AppLogger.Warn("Sign-in could not be completed. Start again from the app.", context: "Auth");
+                AppLogger.Warn("Sign-in could not be completed. Start again from the app.", category: "Auth");
                 return false;
             }
             finally
@@ -112,7 +112,7 @@ namespace Quavimex.Services
                 }
 
                 using var exchange = await ExchangeClient.PostAsJsonAsync(
-                    "https://app.example/api/desktop/pairing/exchange",
+                    ServerOrigin.Resolve("https://app.example/api/desktop/pairing/exchange"),
                     new { code, verifier = verifier });
                 if (!exchange.IsSuccessStatusCode)
                 {
@@ -159,7 +159,7 @@ namespace Quavimex.Services
             }
             catch (Exception)
             {
-                AppLogger.Warn("Sign-in code exchange failed. Start again from the app.", context: "Auth");
+                AppLogger.Warn("Sign-in code exchange failed. Start again from the app.", category: "Auth");
                 attempt?.TrySetResult(null);
                 return null;
             }
@@ -193,7 +193,7 @@ namespace Quavimex.Services
                 _authenticationTask = null;
             }
 
-            AppLogger.Info("Signing out and clearing the stored credential", context: "Auth");
+            AppLogger.Info("Signing out and clearing the stored credential", category: "Auth");
 
             await _credentialWriteLock.WaitAsync();
             try

@@ -20,13 +20,13 @@ namespace Quavimex.Services
 
             if (clipboardContent == null || string.IsNullOrWhiteSpace(clipboardContent.Text))
             {
-                AppLogger.Debug("Clipboard capture produced nothing; using the UI Automation selection.", context: "App");
+                AppLogger.Debug("Clipboard capture produced nothing; using the UI Automation selection.", category: "App");
                 return new SelectedClipboardContent { Text = uiAutomationText };
             }
 
             if (!SelectionsMatch(uiAutomationText, clipboardContent.Text))
             {
-                AppLogger.Debug("UI Automation selection differs from the copied text; using the clipboard capture.", context: "App");
+                AppLogger.Debug("UI Automation selection differs from the copied text; using the clipboard capture.", category: "App");
                 return clipboardContent;
             }
 

@@ -41,7 +41,7 @@ public interface ITextRewriteService
     /// Captures the active text selection and opens the rewrite canvas.
     /// </summary>
     Task<bool> OpenRewriteCanvasAsync();
-    Task<bool> OpenRewriteCanvasAsync(string writingStyle, nint targetWindow);
+    Task<bool> OpenRewriteCanvasAsync(string writingStyle, nint targetWindow = default);
 
     /// <summary>
     /// Opens the rewrite canvas for text that has already been captured by a higher-level

@@ -39,10 +39,3 @@ public enum UpdateStatus
     Failed
 }
 
-public sealed class UpdateStatusEventArgs(UpdateStatus status, string? version = null, string? message = null)
-    : EventArgs
-{
-    public UpdateStatus Status { get; } = status;
-    public string? Version { get; } = version;
-    public string? Message { get; } = message;
-}

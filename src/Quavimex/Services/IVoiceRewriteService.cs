@@ -15,7 +15,7 @@ public interface IVoiceRewriteService
     /// <summary>
     /// Starts a voice rewrite for the given target window.
     /// </summary>
-    Task StartVoiceRewriteAsync(string writingStyle, IntPtr targetWindow);
+    Task StartVoiceRewriteAsync(string writingStyle, IntPtr targetWindow = default);
     void StopVoiceRecording();
     void PauseVoiceRecording();
     Task ResumeVoiceRecordingAsync();

@@ -21,7 +21,7 @@ public interface IVoiceTranscriptionService
     Task StartListeningAsync(string authToken);
     void StopListening();
     void PauseListening();
-    void CancelListening(bool notify = true);
+    void CancelListening(bool notify = true, bool closeDialog = false);
 }
 
 public enum VoiceTranscriptionConnectionState

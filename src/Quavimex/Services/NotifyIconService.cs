@@ -343,7 +343,7 @@ public class NotifyIconService : IDisposable
             return actions;
         }
 
-        actions.Add(new TrayMenuAction("Voice recording", "\uE720", () => Task.CompletedTask, false, status: voiceRewriteService.IsRecording ? "Recording in progress" : "Capture active"));
+        actions.Add(new TrayMenuAction("Voice recording", "\uE720", () => Task.CompletedTask, false, Subtitle: voiceRewriteService.IsRecording ? "Recording in progress" : "Capture active"));
         if (voiceRewriteService.IsRecording)
         {
             actions.Add(new TrayMenuAction("Pause recording", "\uE769", RunPauseVoiceRecordingAsync));
@@ -362,9 +362,9 @@ public class NotifyIconService : IDisposable
         }
         if (voiceRewriteService.IsFinalizing)
         {
-            actions.Add(new TrayMenuAction("Transcribing voice input", "\uE895", () => Task.CompletedTask, enabled: false));
+            actions.Add(new TrayMenuAction("Transcribing voice input", "\uE895", () => Task.CompletedTask, IsEnabled: false));
         }
-        actions.Add(new TrayMenuAction("Cancel recording", "\uE711", RunCancelVoiceRecordingAsync, destructive: true));
+        actions.Add(new TrayMenuAction("Cancel recording", "\uE711", RunCancelVoiceRecordingAsync, IsDestructive: true));
         return actions;
     }
 
@@ -376,7 +376,7 @@ public class NotifyIconService : IDisposable
         {
             return new[]
             {
-                new TrayMenuAction("No styles or workflows available", "\uE946", () => Task.CompletedTask, enabled: false)
+                new TrayMenuAction("No styles or workflows available", "\uE946", () => Task.CompletedTask, IsEnabled: false)
             };
         }
 
@@ -414,7 +414,7 @@ public class NotifyIconService : IDisposable
                 "Refresh styles",
                 "\uE72C",
                 RefreshStylesFromTrayAsync,
-                enabled: isAuthenticated && !_promptService.IsRefreshing),
+                IsEnabled: isAuthenticated && !_promptService.IsRefreshing),
             new TrayMenuAction("Manage styles", "\uE713", () =>
             {
                 OnEditCustomPrompts(null, EventArgs.Empty);
@@ -441,7 +441,7 @@ public class NotifyIconService : IDisposable
                 "Restart to update",
                 "\uE777",
                 RestartToUpdateFromTrayAsync,
-                status: _updateService.PendingVersion is null
+                Subtitle: _updateService.PendingVersion is null
                     ? null
                     : $"Version {_updateService.PendingVersion} is ready"));
         }
@@ -520,12 +520,12 @@ public class NotifyIconService : IDisposable
                     "Restart to update",
                     "\uE777",
                     RestartToUpdateFromTrayAsync,
-                    status: _updateService.PendingVersion is null
+                    Subtitle: _updateService.PendingVersion is null
                         ? null
                         : $"Version {_updateService.PendingVersion} is ready")
                 : new TrayMenuAction("Check for updates", "\uE895", CheckForUpdatesFromTrayAsync),
             new TrayMenuAction("About Quavimex", "\uE946", ShowAboutAsync),
-            new TrayMenuAction($"Version {AppVersion()}", "\uE946", () => Task.CompletedTask, enabled: false)
+            new TrayMenuAction($"Version {AppVersion()}", "\uE946", () => Task.CompletedTask, IsEnabled: false)
         };
     }
 
@@ -537,7 +537,7 @@ public class NotifyIconService : IDisposable
             {
                 App.Shutdown();
                 return Task.CompletedTask;
-            }, destructive: true)
+            }, IsDestructive: true)
         };
     }
 
@@ -554,7 +554,7 @@ public class NotifyIconService : IDisposable
                 "Start when I sign in",
                 "\uE7E8",
                 ToggleLaunchAtLoginAsync,
-                selected: settings.LaunchAtStartup),
+                IsChecked: settings.LaunchAtStartup),
             new TrayMenuAction("Show welcome guide", "\uE946", () =>
             {
                 OnShowWelcomeGuide(null, EventArgs.Empty);
@@ -571,7 +571,7 @@ public class NotifyIconService : IDisposable
                 "Restart to update",
                 "\uE777",
                 RestartToUpdateFromTrayAsync,
-                status: _updateService.PendingVersion is null
+                Subtitle: _updateService.PendingVersion is null
                     ? null
                     : $"Version {_updateService.PendingVersion} is ready")
             : new TrayMenuAction("Check for updates", "\uE895", CheckForUpdatesFromTrayAsync);
@@ -579,7 +579,7 @@ public class NotifyIconService : IDisposable
         return new[]
         {
             updateAction,
-            new TrayMenuAction($"Version {version}", "\uE946", () => Task.CompletedTask, enabled: false),
+            new TrayMenuAction($"Version {version}", "\uE946", () => Task.CompletedTask, IsEnabled: false),
             new TrayMenuAction("About Quavimex", "\uE946", ShowAboutAsync),
             new TrayMenuAction("Send feedback", "\uE119", () =>
             {
@@ -602,7 +602,7 @@ public class NotifyIconService : IDisposable
         var actions = new List<TrayMenuAction>();
         if (!string.IsNullOrWhiteSpace(email))
         {
-            actions.Add(new TrayMenuAction(email, "\uE77B", () => Task.CompletedTask, enabled: false));
+            actions.Add(new TrayMenuAction(email, "\uE77B", () => Task.CompletedTask, IsEnabled: false));
         }
 
         actions.Add(new TrayMenuAction("Sign out", "\uE8AC", RunSignOutAsync));

@@ -38,10 +38,10 @@ public class OnboardingService : IOnboardingService
             LoadRewriteOptionsAsync,
             SignInAsync,
             _serviceProvider.GetService<IHotkeyService>(),
-            openSettings: pageKey => App.PostToUi(() => App.ShowSettingsWindow(pageKey)),
-            eventTracker: (eventName, metadata) => TrackClientEventAsync(eventName, metadata),
-            fetchStarterRules: () => FetchStarterRulesAsync(),
-            addStarterRule: rule => AddStarterRuleAsync(rule));
+            openSettingsPage: pageKey => App.PostToUi(() => App.ShowSettingsWindow(pageKey)),
+            trackEvent: (eventName, metadata) => TrackClientEventAsync(eventName, metadata),
+            fetchStarterRulesAsync: () => FetchStarterRulesAsync(),
+            addStarterRuleAsync: rule => AddStarterRuleAsync(rule));
 
         var addedStarterRule = await onboardingWindow.ShowAsync();
 
@@ -76,10 +76,10 @@ public class OnboardingService : IOnboardingService
             var apiService = _serviceProvider.GetRequiredService<IApiService>();
             var settings = await _settingsService.GetSettingsAsync();
 
-            if (settings.MemoryLearningMode == MemoryMode.Local)
+            if (settings.MemoryLearningMode == MemoryMode.OnDevice)
             {
                 var memorySettings = await apiService.GetMemorySettingsAsync();
-                if (memorySettings.Available && memorySettings.MemoryMode == MemoryMode.Local)
+                if (memorySettings.Available && memorySettings.MemoryMode == MemoryMode.OnDevice)
                 {
                     memorySettings.MemoryMode = MemoryMode.Cloud;
                     memorySettings.MemoryActivationMode = MemoryActivationMode.Suggest;
@@ -135,7 +135,7 @@ public class OnboardingService : IOnboardingService
         var authService = _serviceProvider.GetService<IAuthenticationService>();
         var isAuthenticated = authService != null && await authService.IsAuthenticatedAsync();
         if (isAuthenticated)
-            await promptService.RefreshPromptsAsync(forceRefresh: true);
+            await promptService.RefreshPromptsAsync(force: true);
 
         return promptService.GetAllRewriteOptions();
     }
@@ -163,7 +163,7 @@ public class OnboardingService : IOnboardingService
         {
             var promptService = _serviceProvider.GetService<IPromptService>();
             if (promptService != null)
-                await promptService.RefreshPromptsAsync(forceRefresh: true);
+                await promptService.RefreshPromptsAsync(force: true);
         }
 
         return signedIn;

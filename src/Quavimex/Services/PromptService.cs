@@ -103,7 +103,7 @@ public class PromptService : IPromptService, IDisposable
         return result;
     }
 
-    public List<Prompt> GetCustomPrompts()
+    public IReadOnlyList<Prompt> GetCustomPrompts()
     {
         return GetPromptSnapshot()
             .Where(prompt => !prompt.IsDefault && !string.IsNullOrWhiteSpace(prompt.Id))
@@ -147,7 +147,7 @@ public class PromptService : IPromptService, IDisposable
                 prompt.Title,
                 RewriteOptionKind.Prompt,
                 "Writing Styles",
-                IsDefaultPrompt: true)));
+                isDefault: true)));
         options.AddRange(prompts
             .Where(prompt => !prompt.IsDefault && !string.IsNullOrWhiteSpace(prompt.Id))
             .Select(prompt => new RewriteOption(

@@ -55,7 +55,7 @@ public sealed class RewriteCoachingService : IRewriteCoachingService
 
     public async Task AcceptHintAsync(RewriteCoachingHint hint)
     {
-        if (hint.Kind != RewriteCoachingKind.RememberTarget ||
+        if (hint.Kind != RewriteCoachingHintKind.RememberTarget ||
             hint.TargetPreference is not { IsUsable: true })
         {
             return;

@@ -282,8 +282,8 @@ namespace Quavimex.Services
                         return false;
                     }
 
-                    var resultTarget = instantCandidate.RewriteTarget ?? target;
-                    await TrackSelectedRewriteEventAsync("rewrite_result_shown", instant, selectedContent, resultTarget,
+                    var instantResultTarget = instantCandidate.RewriteTarget ?? target;
+                    await TrackSelectedRewriteEventAsync("rewrite_result_shown", instant, selectedContent, instantResultTarget,
                         new Dictionary<string, object?> { ["output_length"] = instantCandidate.DisplayText.Length });
 
                     await _clipboardService.ReplaceSelectedContentAsync(
@@ -292,7 +292,7 @@ namespace Quavimex.Services
                         selectedContent.Selection);
                     await RecordCandidateFeedbackAsync(instantCandidate, RewriteFeedbackEvent.Accepted,
                         new Dictionary<string, string> { ["source"] = "instant" });
-                    await TrackSelectedRewriteEventAsync("rewrite_result_accepted", instant, selectedContent, resultTarget,
+                    await TrackSelectedRewriteEventAsync("rewrite_result_accepted", instant, selectedContent, instantResultTarget,
                         extraMetadata: new Dictionary<string, object?> { ["result_delivery"] = "pasted" });
                     await RememberRewriteTargetAsync(
                         sourceContext.AppId,

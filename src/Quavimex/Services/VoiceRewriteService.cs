@@ -970,7 +970,7 @@ namespace Quavimex.Services
                         rewriteId: candidate.RewriteId,
                         originalText: originalText,
                         rewriteTarget: candidate.RewriteTarget,
-                        isAlternative: true));
+                        isVariant: true));
             }
             catch (ApiException ex)
             {

@@ -19,7 +19,7 @@ public class VoiceTranscriptionService : IVoiceTranscriptionService
     private const int MaxBufferedAudioBytes = 1_500_000;
 
     private static readonly Uri RealtimeTranscriptionEndpoint =
-        new("wss://transcription.example/api/v2/realtime/transcription");
+        new(ServerOrigin.Resolve("wss://transcription.example/api/v2/realtime/transcription"));
 
     private readonly object _stateLock = new();
     private readonly SemaphoreSlim _sendLock = new(1, 1);
@@ -183,7 +183,7 @@ public class VoiceTranscriptionService : IVoiceTranscriptionService
         StopCurrentRecognition(VoiceTranscriptionStopReason.Pause);
     }
 
-    public void CancelListening(bool notify = true)
+    public void CancelListening(bool notify = true, bool closeDialog = false)
     {
         var shouldNotify = false;
         lock (_stateLock)
@@ -192,7 +192,7 @@ public class VoiceTranscriptionService : IVoiceTranscriptionService
                 return;
 
             _didComplete = true;
-            shouldNotify = notify;
+            shouldNotify = notify || closeDialog;
         }
 
         CleanupRecognition(closeWebSocket: true);

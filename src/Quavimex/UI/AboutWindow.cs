@@ -51,7 +51,7 @@ public static class AboutWindow
             }
         };
 
-        HudWindowPresenter.ConfigureDialog(window, DefaultWidth, DefaultHeight, allowsResize: true);
+        HudWindowPresenter.ConfigureDialog(window, DefaultWidth, DefaultHeight, resizable: true);
         _current = window;
         HudWindowPresenter.PresentCentered(window, DefaultWidth, DefaultHeight);
     }
@@ -111,7 +111,7 @@ public static class AboutWindow
             VerticalAlignment = VerticalAlignment.Center
         };
         titleStack.Children.Add(UiPalette.TextBlock("Quavimex", 26, FontWeight.SemiBold));
-        titleStack.Children.Add(UiPalette.TextBlock("AI text enhancement for Windows", 13, color: UiPalette.MutedText));
+        titleStack.Children.Add(UiPalette.TextBlock("AI text enhancement for Windows", 13, foreground: UiPalette.MutedText));
         Grid.SetColumn(titleStack, 1);
 
         var header = new Grid
@@ -149,7 +149,7 @@ public static class AboutWindow
         };
         grid.Children.Add(IconText(glyph, 14));
 
-        var titleText = UiPalette.TextBlock(title, 14, color: UiPalette.MutedText);
+        var titleText = UiPalette.TextBlock(title, 14, foreground: UiPalette.MutedText);
         titleText.Width = 112;
         titleText.TextWrapping = TextWrapping.NoWrap;
         titleText.VerticalAlignment = VerticalAlignment.Center;

@@ -64,10 +64,10 @@ public static class MemoryLearningDialog
 
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(UiPalette.TextBlock(candidate.Instruction, 16, FontWeight.SemiBold));
-        body.Children.Add(UiPalette.TextBlock(candidate.Explanation, 13, color: UiPalette.MutedText));
+        body.Children.Add(UiPalette.TextBlock(candidate.Explanation, 13, foreground: UiPalette.MutedText));
         body.Children.Add(UiPalette.TextBlock(
             "Quavimex stores only this rule and scope—not either version of your text.", 13,
-            color: UiPalette.MutedText));
+            foreground: UiPalette.MutedText));
         body.Children.Add(Field("Apply rule", scopePicker));
 
         var window = BuildWindow(
@@ -99,7 +99,7 @@ public static class MemoryLearningDialog
         string primaryText)
     {
         var completion = new TaskCompletionSource<bool>();
-        var body = UiPalette.TextBlock(message, 14, color: UiPalette.MutedText);
+        var body = UiPalette.TextBlock(message, 14, foreground: UiPalette.MutedText);
         var window = BuildWindow(title, body, primaryText, () => completion.TrySetResult(true),
             () => completion.TrySetResult(false), windowTitle);
         window.Closed += (_, _) => completion.TrySetResult(false);

@@ -7,6 +7,8 @@ using Quavimex.Models;
 
 namespace Quavimex.UI;
 
+internal sealed record PromptDraft(string Title, string Instructions);
+
 internal static class PromptEditorDialog
 {
     public static async Task<PromptDraft?> ShowAsync(bool isEditing, string title, string instructions)

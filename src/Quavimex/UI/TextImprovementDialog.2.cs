@@ -10,6 +10,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Automation;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Shapes;
 using Quavimex.Models;
 using Quavimex.Services;

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Quavimex.Diagnostics;
 using Quavimex.Models;
 
 namespace Quavimex.UI;
@@ -110,7 +109,7 @@ public sealed class TextImprovementVariantResult
     public static TextImprovementVariantResult Generated(TextImprovementCandidate candidate) =>
         new(candidate, hasMoreVariants: true, errorMessage: null);
 
-    public static TextImprovementVariantResult Exhausted(string? errorMessage) =>
+    public static TextImprovementVariantResult Exhausted(string? errorMessage = null) =>
         new(null, hasMoreVariants: false, errorMessage);
 
     public static TextImprovementVariantResult Failed(string errorMessage) =>

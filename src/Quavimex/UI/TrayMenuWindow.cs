@@ -72,7 +72,7 @@ internal sealed class TrayMenuWindow
         };
         _dismissTimer.Tick += DismissTimer_Tick;
 
-        HudWindowPresenter.ConfigureHud(_window, MenuWidth, _height, interactive: false);
+        HudWindowPresenter.ConfigureHud(_window, MenuWidth, _height, noActivate: true);
     }
 
     public event EventHandler? Closed;
@@ -289,8 +289,8 @@ internal sealed class TrayMenuWindow
                 await speed.OnSelectAsync(preset);
                 HoldMenuOpen();
             },
-            fontSize: 13,
-            labelPadding: 12);
+            headerFontSize: 13,
+            segmentFontSize: 13);
         control.View.Margin = new Thickness(2, 0, 2, 3);
         control.View.Width = StylePickerWidth;
         return control.View;

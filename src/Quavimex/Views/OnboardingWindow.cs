@@ -1159,7 +1159,7 @@ public sealed class OnboardingWindow
 
     private static string ShortcutText(HotkeyConfig hotkey)
     {
-        return hotkey.Key == VirtualKey.None || hotkey.Modifiers == KeyModifiers.None
+        return hotkey.Key == Keys.None || hotkey.Modifiers == ModifierKeys.None
             ? "not assigned"
             : hotkey.ToString();
     }

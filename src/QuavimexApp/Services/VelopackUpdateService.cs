@@ -33,7 +33,7 @@ public class VelopackUpdateService : IUpdateService
     {
         if (_updateManager == null)
         {
-            var baseUrl = "https://updates.example/releases";
+            var baseUrl = ServerOrigin.Resolve("https://updates.example/releases");
             _updateManager = new UpdateManager(baseUrl);
         }
         return Task.FromResult(_updateManager);

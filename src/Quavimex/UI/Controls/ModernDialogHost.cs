@@ -22,6 +22,7 @@ public enum TextImprovementDialogVoiceState
 
 public enum TextImprovementDialogAction
 {
+    None,
     Cancel,
     Copy,
     Replace
