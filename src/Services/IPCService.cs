@@ -35,7 +35,7 @@ namespace Quavimex.Services
                         PipeName,
                         PipeDirection.InOut,
                         1,
-                        PipeTransmissionMode.Message);
+                        PipeTransmissionMode.Byte);
                     
                     await _pipeServer.WaitForConnectionAsync(cancellationToken);
                     

@@ -18,11 +18,20 @@ public sealed class SettingsService : ISettingsService
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly string _settingsFilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quavimex", "settings.json");
+    private readonly string _settingsFilePath;
     private AppSettings? _settings;
 
     public event EventHandler<SettingsChangedEventArgs>? SettingsChanged;
+
+    public SettingsService()
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quavimex", "settings.json"))
+    {
+    }
+
+    internal SettingsService(string settingsFilePath)
+    {
+        _settingsFilePath = settingsFilePath;
+    }
 
     public async Task<AppSettings> GetSettingsAsync()
     {

@@ -1,0 +1,75 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
+using Quavimex.Services;
+using Xunit;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Quavimex.Tests.AppSession))]
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
+
+namespace Quavimex.Tests;
+
+/// <summary>
+/// Starts the real App once per test run, as Program starts it, under Avalonia.Headless: a fresh
+/// profile in a temporary home, the Windows stand-ins (their state, the other app's window file)
+/// and the stand-in server. App tests reach the app's services through App.Services.
+/// </summary>
+public static class AppSession
+{
+    public static string Root { get; private set; } = "";
+    public static string WindowFile => Path.Combine(Root, "window.txt");
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Root = Directory.CreateTempSubdirectory("quavimex-tests-").FullName;
+        Set("HOME", Root);
+        Set("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, ".config")).FullName);
+        Set("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, ".local", "share")).FullName);
+        Set("QUAVIMEX_STANDIN_DIR", Path.Combine(Root, "standin"));
+        Set("QUAVIMEX_STANDIN_WINDOW", WindowFile);
+        // A profile that finished onboarding, so the app starts into its running state.
+        var settings = Directory.CreateDirectory(Path.Combine(Root, ".config", "Quavimex")).FullName;
+        File.WriteAllText(Path.Combine(settings, "settings.json"), "{\"ShowOnboarding\": false}");
+
+        App.SetStartupArgs([]);
+        return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    public static T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    /// <summary>Waits, pumping the UI thread, until the app has reached its running state.</summary>
+    public static Task StartedAsync() => WaitUntilAsync(() =>
+        System.Windows.Forms.StandInShell.VisibleIcons.Count > 0
+        && Get<IHotkeyService>().IsRegisteredFor(AppHotkeyAction.VoiceRewrite));
+
+    public static async Task WaitUntilAsync(Func<bool> condition, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Try(condition))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the app");
+            await Task.Delay(50);
+        }
+    }
+
+    public static T? Field<T>(object target, string name) =>
+        (T?)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target);
+
+    private static bool Try(Func<bool> condition)
+    {
+        try { return condition(); }
+        catch (Exception) { return false; }
+    }
+
+    // The C stand-ins read the process environment, which Environment.SetEnvironmentVariable leaves alone.
+    private static void Set(string name, string value)
+    {
+        Environment.SetEnvironmentVariable(name, value);
+        setenv(name, value, 1);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+}
