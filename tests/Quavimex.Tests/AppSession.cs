@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Avalonia;
@@ -20,6 +23,7 @@ public static class AppSession
 {
     public static string Root { get; private set; } = "";
     public static string WindowFile => Path.Combine(Root, "window.txt");
+    public static string ServerUrl { get; private set; } = "";
 
     public static AppBuilder BuildAvaloniaApp()
     {
@@ -32,6 +36,8 @@ public static class AppSession
         // A profile that finished onboarding, so the app starts into its running state.
         var settings = Directory.CreateDirectory(Path.Combine(Root, ".config", "Quavimex")).FullName;
         File.WriteAllText(Path.Combine(settings, "settings.json"), "{\"ShowOnboarding\": false}");
+
+        StartServer();
 
         App.SetStartupArgs([]);
         return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -56,6 +62,39 @@ public static class AppSession
 
     public static T? Field<T>(object target, string name) =>
         (T?)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target);
+
+    // The stand-in server, in its own process as the real one would be; it stops with the test run.
+    private static void StartServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        ServerUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var dll = typeof(AppSession).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(a => a.Key == "StandInServer").Value!;
+        var server = Process.Start(new ProcessStartInfo("dotnet", ["exec", dll, "--urls", ServerUrl])
+        {
+            RedirectStandardOutput = true,
+            UseShellExecute = false
+        })!;
+        server.OutputDataReceived += (_, _) => { };
+        server.BeginOutputReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+        using var http = new HttpClient();
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                http.GetAsync(ServerUrl).GetAwaiter().GetResult();
+                break;
+            }
+            catch (HttpRequestException) when (attempt < 100)
+            {
+                Thread.Sleep(100);
+            }
+        }
+        Set("QUAVIMEX_SERVER_URL", ServerUrl);
+    }
 
     private static bool Try(Func<bool> condition)
     {
