@@ -1,7 +1,11 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Http.Json;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Headless;
@@ -23,6 +27,7 @@ public static class AppSession
 {
     public static string Root { get; private set; } = "";
     public static string WindowFile => Path.Combine(Root, "window.txt");
+    public static string MicrophoneFile => Path.Combine(Root, "microphone.wav");
     public static string ServerUrl { get; private set; } = "";
 
     public static AppBuilder BuildAvaloniaApp()
@@ -33,6 +38,10 @@ public static class AppSession
         Set("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, ".local", "share")).FullName);
         Set("QUAVIMEX_STANDIN_DIR", Path.Combine(Root, "standin"));
         Set("QUAVIMEX_STANDIN_WINDOW", WindowFile);
+        Set("QUAVIMEX_STANDIN_MICROPHONE", MicrophoneFile);
+        // The browser stand-in opens URLs; a quavimex:// answer starts this app's exe, as a protocol handler would.
+        Set("PATH", Metadata("BrowserStandIn") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Set("QUAVIMEX_APP", "dotnet " + Path.Combine(AppContext.BaseDirectory, "Quavimex.dll"));
         // A profile that finished onboarding, so the app starts into its running state.
         var settings = Directory.CreateDirectory(Path.Combine(Root, ".config", "Quavimex")).FullName;
         File.WriteAllText(Path.Combine(settings, "settings.json"), "{\"ShowOnboarding\": false}");
@@ -41,6 +50,27 @@ public static class AppSession
 
         App.SetStartupArgs([]);
         return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>
+    /// Signs in for tests that need an account: the browser's part (the sign-in page) done here against
+    /// the stand-in server, the code exchanged, and the token saved where AuthenticationService reads it.
+    /// </summary>
+    public static async Task SignInAsync()
+    {
+        var auth = Get<IAuthenticationService>();
+        if (await auth.IsAuthenticatedAsync())
+            return;
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var verifier = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var page = await http.GetAsync($"{ServerUrl}/auth/desktop?platform=windows&code_challenge={challenge}&state=s");
+        var code = System.Web.HttpUtility.ParseQueryString(page.Headers.Location!.Query)["code"];
+        var exchange = await http.PostAsJsonAsync($"{ServerUrl}/api/desktop/pairing/exchange", new { code, verifier });
+        var data = (await exchange.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
+        await Get<ICredentialService>().SaveTokenAsync(data.GetProperty("token").GetString()!);
+        await Get<ICredentialService>().SaveUserEmailAsync(data.GetProperty("email").GetString()!);
+        Assert.True(await auth.IsAuthenticatedAsync());
     }
 
     public static T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
@@ -70,8 +100,7 @@ public static class AppSession
         listener.Start();
         ServerUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
         listener.Stop();
-        var dll = typeof(AppSession).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .Single(a => a.Key == "StandInServer").Value!;
+        var dll = Metadata("StandInServer");
         var server = Process.Start(new ProcessStartInfo("dotnet", ["exec", dll, "--urls", ServerUrl])
         {
             RedirectStandardOutput = true,
@@ -95,6 +124,9 @@ public static class AppSession
         }
         Set("QUAVIMEX_SERVER_URL", ServerUrl);
     }
+
+    private static string Metadata(string key) => typeof(AppSession).Assembly
+        .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
 
     private static bool Try(Func<bool> condition)
     {
