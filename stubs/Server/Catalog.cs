@@ -1,6 +1,7 @@
 // Stand-in for the Quavimex servers: prompts (writing styles and custom prompts), workflows and the
 // member's plan. A plain stand-in with no language model: each prompt or workflow stands for a fixed
-// sequence of the deterministic steps in Writing.cs. The plan is a free plan whose usage counts rewrites.
+// sequence of the deterministic steps in Writing.cs. The plan is a free plan whose usage counts rewrites;
+// it includes workflows until POST /_stand-in/plan takes them out.
 // Prompts and workflows are read by the app with default (case-sensitive) JSON options: names are exact.
 using System.Text.Json.Nodes;
 
@@ -33,6 +34,7 @@ public static class Catalog
     /// QUAVIMEX_STUB_CHARACTER_LIMIT characters per rewrite (default 2000).</summary>
     public static readonly int RewriteLimit = EnvInt("QUAVIMEX_STUB_FREE_REWRITES", 30);
     public static readonly int CharacterLimit = EnvInt("QUAVIMEX_STUB_CHARACTER_LIMIT", 2000);
+    private static bool _workflowsIncluded = true;
     private static int _used;
     private static string _month = CurrentMonth();
 
@@ -85,7 +87,7 @@ public static class Catalog
             }
         });
 
-        app.MapGet("/api/workflows", () => Http.Json(new Dictionary<string, object?>
+        app.MapGet("/api/workflows", () => _workflowsIncluded ? Http.Json(new Dictionary<string, object?>
         {
             ["data"] = Workflows.Select(workflow => new Dictionary<string, object?>
             {
@@ -100,12 +102,20 @@ public static class Catalog
                 ["updated_at"] = Http.Iso(Started),
             }).ToList(),
             ["pro_required"] = false,
-        }));
+        }) : Http.Error(402, "Workflows are part of the Pro plan.", new Dictionary<string, object?> { ["pro_required"] = true }));
 
         app.MapGet("/api/v2/plan", () => Http.Json(new Dictionary<string, object?>
         {
             ["data"] = new Dictionary<string, object?> { ["plan"] = PlanJson(), ["usage"] = UsageJson() },
         }));
+
+        // The member's plan changing on the web: {"workflows": false} takes workflows out of the plan
+        // (GET /api/workflows then answers 402, Pro required), {"workflows": true} puts them back.
+        app.MapPost("/_stand-in/plan", async (HttpRequest request) =>
+        {
+            _workflowsIncluded = Http.Bool(await Http.ReadObjectAsync(request), "workflows") ?? _workflowsIncluded;
+            return Http.Json(Snapshot());
+        });
     }
 
     /// <summary>The target a request names, or null when it does not exist.</summary>
@@ -203,6 +213,7 @@ public static class Catalog
             {
                 ["prompts"] = Prompts.Select(PromptJson).ToList(),
                 ["plan"] = PlanJson(),
+                ["workflows_included"] = _workflowsIncluded,
                 ["usage"] = new Dictionary<string, object?> { ["used"] = _used, ["limit"] = RewriteLimit, ["month"] = _month },
             };
         }

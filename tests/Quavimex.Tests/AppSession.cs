@@ -42,6 +42,7 @@ public static class AppSession
         // The browser stand-in opens URLs; a quavimex:// answer starts this app's exe, as a protocol handler would.
         Set("PATH", Metadata("BrowserStandIn") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Set("QUAVIMEX_APP", "dotnet " + Path.Combine(AppContext.BaseDirectory, "Quavimex.dll"));
+        Set("QUAVIMEX_BROWSER_LOG", Path.Combine(Root, "browser.log"));
         // A profile that finished onboarding, so the app starts into its running state.
         var settings = Directory.CreateDirectory(Path.Combine(Root, ".config", "Quavimex")).FullName;
         File.WriteAllText(Path.Combine(settings, "settings.json"), "{\"ShowOnboarding\": false}");
@@ -74,6 +75,13 @@ public static class AppSession
     }
 
     public static T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    /// <summary>What the stand-in server kept (GET /_stand-in/state).</summary>
+    public static JsonElement ServerState()
+    {
+        using var http = new HttpClient();
+        return http.GetFromJsonAsync<JsonElement>($"{ServerUrl}/_stand-in/state").GetAwaiter().GetResult();
+    }
 
     /// <summary>Waits, pumping the UI thread, until the app has reached its running state.</summary>
     public static Task StartedAsync() => WaitUntilAsync(() =>

@@ -426,6 +426,7 @@ public class PromptService : IPromptService, IDisposable
 
     private void ClearCachedPrompts()
     {
+        _lastWorkflowFetchUtc = DateTime.MinValue;
         var previousPrompts = GetPromptSnapshot();
         var previousWorkflows = GetWorkflowSnapshot();
         if (previousPrompts.Count == 0 && previousWorkflows.Count == 0)
