@@ -70,6 +70,9 @@ public class ApiService : IApiService
 
             // Configure request
             var request = CreateEnhanceRequest(input, target, includeVariants, sourceContext, await GetReasoningEffortAsync());
+            var customInstructions = (await _settingsService.GetSettingsAsync()).CustomInstructions;
+            if (!string.IsNullOrWhiteSpace(customInstructions))
+                request["custom_instructions"] = customInstructions;
 
             var payload = JsonSerializer.Serialize(request, JsonOptions);
 

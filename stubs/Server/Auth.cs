@@ -1,6 +1,6 @@
 // Stand-in for the Quavimex servers: desktop sign-in (app.example), a plain stand-in with no accounts
-// service. The browser page signs the one stand-in member in at once; the code is bound to the PKCE
-// challenge and state it was issued for and can be exchanged once.
+// service. The browser page signs the stand-in member in at once (or the member its login_hint names);
+// the code is bound to the PKCE challenge and state it was issued for and can be exchanged once.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -11,10 +11,10 @@ public static class Auth
     private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(10);
     private static readonly object Gate = new();
     private static readonly Dictionary<string, PendingCode> Codes = new(StringComparer.Ordinal);
-    private static readonly Dictionary<string, DateTimeOffset> Tokens = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, string> Tokens = new(StringComparer.Ordinal);
     private static int _exchanges;
 
-    private sealed record PendingCode(string Challenge, string State, string? Platform, DateTimeOffset IssuedAt);
+    private sealed record PendingCode(string Challenge, string State, string? Platform, string Email, DateTimeOffset IssuedAt);
 
     /// <summary>The stand-in member's e-mail: QUAVIMEX_STUB_EMAIL, else member@quavimex.example.</summary>
     public static string Email { get; } =
@@ -29,7 +29,7 @@ public static class Auth
         {
             if (token.Length == 43)
             {
-                Tokens[token] = DateTimeOffset.UtcNow;
+                Tokens[token] = Email;
             }
         }
     }
@@ -45,7 +45,7 @@ public static class Auth
         var token = header["Bearer ".Length..].Trim();
         lock (Gate)
         {
-            return Tokens.ContainsKey(token) ? Email : null;
+            return Tokens.GetValueOrDefault(token);
         }
     }
 
@@ -65,7 +65,7 @@ public static class Auth
 
     public static void Map(WebApplication app)
     {
-        // Browser: https://app.example/auth/desktop?platform=windows&code_challenge=<c>&state=<s>
+        // Browser: https://app.example/auth/desktop?platform=windows&code_challenge=<c>&state=<s>[&login_hint=<e-mail>]
         app.MapGet("/auth/desktop", (HttpRequest request) =>
         {
             var challenge = request.Query["code_challenge"].ToString();
@@ -83,7 +83,9 @@ public static class Auth
             lock (Gate)
             {
                 Prune();
-                Codes[code] = new PendingCode(challenge, state, request.Query["platform"].ToString(), DateTimeOffset.UtcNow);
+                var hint = request.Query["login_hint"].ToString().Trim();
+                Codes[code] = new PendingCode(challenge, state, request.Query["platform"].ToString(),
+                    hint.Contains('@') ? hint : Email, DateTimeOffset.UtcNow);
             }
             return Results.Redirect($"quavimex://auth/callback?code={code}&state={Uri.EscapeDataString(state)}");
         });
@@ -120,11 +122,11 @@ public static class Auth
             var token = Base64Url(RandomNumberGenerator.GetBytes(32));
             lock (Gate)
             {
-                Tokens[token] = DateTimeOffset.UtcNow;
+                Tokens[token] = pending.Email;
             }
             return Http.Json(new Dictionary<string, object?>
             {
-                ["data"] = new Dictionary<string, object?> { ["token"] = token, ["email"] = Email },
+                ["data"] = new Dictionary<string, object?> { ["token"] = token, ["email"] = pending.Email },
             });
         });
     }

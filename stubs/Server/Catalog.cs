@@ -1,6 +1,6 @@
 // Stand-in for the Quavimex servers: prompts (writing styles and custom prompts), workflows and the
 // member's plan. A plain stand-in with no language model: each prompt or workflow stands for a fixed
-// sequence of the deterministic steps in Writing.cs. The plan is a free plan whose usage counts rewrites.
+// sequence of the deterministic steps in Writing.cs. The plan is a free plan whose usage counts each member's rewrites.
 // Prompts and workflows are read by the app with default (case-sensitive) JSON options: names are exact.
 using System.Text.Json.Nodes;
 
@@ -33,7 +33,7 @@ public static class Catalog
     /// QUAVIMEX_STUB_CHARACTER_LIMIT characters per rewrite (default 2000).</summary>
     public static readonly int RewriteLimit = EnvInt("QUAVIMEX_STUB_FREE_REWRITES", 30);
     public static readonly int CharacterLimit = EnvInt("QUAVIMEX_STUB_CHARACTER_LIMIT", 2000);
-    private static int _used;
+    private static readonly Dictionary<string, int> Used = new(StringComparer.OrdinalIgnoreCase);
     private static string _month = CurrentMonth();
 
     private sealed record PromptRecord(string Id, string Title, string Text, bool IsPublic, bool IsDefault, string? Category,
@@ -102,9 +102,9 @@ public static class Catalog
             ["pro_required"] = false,
         }));
 
-        app.MapGet("/api/v2/plan", () => Http.Json(new Dictionary<string, object?>
+        app.MapGet("/api/v2/plan", (HttpRequest request) => Http.Json(new Dictionary<string, object?>
         {
-            ["data"] = new Dictionary<string, object?> { ["plan"] = PlanJson(), ["usage"] = UsageJson() },
+            ["data"] = new Dictionary<string, object?> { ["plan"] = PlanJson(), ["usage"] = UsageJson(Auth.AccountFor(request)!) },
         }));
     }
 
@@ -142,27 +142,27 @@ public static class Catalog
         return (Find("prompt", style) ?? new Target("prompt", style, style, [style]), confidence, reason);
     }
 
-    /// <summary>Counts one rewrite against the month's free allowance; false when it is used up.</summary>
-    public static bool TryCountRewrite()
+    /// <summary>Counts one rewrite against the member's free allowance this month; false when it is used up.</summary>
+    public static bool TryCountRewrite(string member)
     {
         lock (Gate)
         {
             RollMonth();
-            if (_used >= RewriteLimit)
+            if (Used.GetValueOrDefault(member) >= RewriteLimit)
             {
                 return false;
             }
-            _used++;
+            Used[member] = Used.GetValueOrDefault(member) + 1;
             return true;
         }
     }
 
-    public static bool AllowanceLeft()
+    public static bool AllowanceLeft(string member)
     {
         lock (Gate)
         {
             RollMonth();
-            return _used < RewriteLimit;
+            return Used.GetValueOrDefault(member) < RewriteLimit;
         }
     }
 
@@ -177,12 +177,12 @@ public static class Catalog
         ["seat_limit"] = 1,
     };
 
-    public static Dictionary<string, object?> UsageJson()
+    public static Dictionary<string, object?> UsageJson(string member)
     {
         lock (Gate)
         {
             RollMonth();
-            return new Dictionary<string, object?> { ["used"] = _used, ["limit"] = RewriteLimit };
+            return new Dictionary<string, object?> { ["used"] = Used.GetValueOrDefault(member), ["limit"] = RewriteLimit };
         }
     }
 
@@ -191,7 +191,7 @@ public static class Catalog
         lock (Gate)
         {
             RollMonth();
-            return $"Free plan: {_used} of {RewriteLimit} rewrites used this month, up to {CharacterLimit} characters each.";
+            return $"Free plan: {Used.GetValueOrDefault(Auth.Email)} of {RewriteLimit} rewrites used this month, up to {CharacterLimit} characters each.";
         }
     }
 
@@ -203,7 +203,7 @@ public static class Catalog
             {
                 ["prompts"] = Prompts.Select(PromptJson).ToList(),
                 ["plan"] = PlanJson(),
-                ["usage"] = new Dictionary<string, object?> { ["used"] = _used, ["limit"] = RewriteLimit, ["month"] = _month },
+                ["usage"] = new Dictionary<string, object?> { ["used"] = new Dictionary<string, int>(Used), ["limit"] = RewriteLimit, ["month"] = _month },
             };
         }
     }
@@ -259,7 +259,7 @@ public static class Catalog
         if (month != _month)
         {
             _month = month;
-            _used = 0;
+            Used.Clear();
         }
     }
 

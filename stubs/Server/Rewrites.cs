@@ -66,10 +66,16 @@ public static class Rewrites
             {
                 (target, confidence, reason) = Catalog.ChooseAuto(text, category);
             }
-
-            if (!Catalog.TryCountRewrite())
+            if (target.Styles.Count == 0)
             {
-                return UsageLimitError();
+                // No language model here: a custom prompt is carried out through the styles its words name.
+                return Http.Error(501, $"This server can't carry out the prompt \"{target.Title}\": it rewrites for concise, formal or friendly wording only.");
+            }
+
+            var member = Auth.AccountFor(request)!;
+            if (!Catalog.TryCountRewrite(member))
+            {
+                return UsageLimitError(member);
             }
 
             var (ruleIds, ruleSteps) = Memory.RulesFor(appId, target.Key, countApplication: true);
@@ -112,7 +118,7 @@ public static class Rewrites
                 ["selected_target_id"] = target.Id,
                 ["selected_target_title"] = target.Title,
                 ["applied_memory_rule_ids"] = ruleIds,
-                ["usage"] = Catalog.UsageJson(),
+                ["usage"] = Catalog.UsageJson(member),
                 ["plan"] = Catalog.PlanJson(),
             };
             if (record.AutoSelected)
@@ -145,9 +151,10 @@ public static class Rewrites
                 target = Catalog.Find(named.Kind, named.Id)
                     ?? throw new ApiError(404, named.Kind == "workflow" ? "That workflow does not exist." : "That writing style does not exist.");
             }
-            if (!Catalog.AllowanceLeft())
+            var member = Auth.AccountFor(request)!;
+            if (!Catalog.AllowanceLeft(member))
             {
-                return UsageLimitError();
+                return UsageLimitError(member);
             }
 
             var seen = new List<string> { record.EnhancedText };
@@ -385,9 +392,9 @@ public static class Rewrites
         });
     }
 
-    private static IResult UsageLimitError() => Http.Error(402,
+    private static IResult UsageLimitError(string member) => Http.Error(402,
         $"You've used all {Catalog.RewriteLimit} rewrites included in the Free plan this month.",
-        new Dictionary<string, object?> { ["code"] = "usage_limit_reached", ["usage"] = Catalog.UsageJson(), ["plan"] = Catalog.PlanJson() });
+        new Dictionary<string, object?> { ["code"] = "usage_limit_reached", ["usage"] = Catalog.UsageJson(member), ["plan"] = Catalog.PlanJson() });
 
     private static RewriteRecord Find(string rewriteId)
     {

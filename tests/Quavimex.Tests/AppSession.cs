@@ -8,7 +8,11 @@ using System.Text;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Quavimex.Services;
 using Xunit;
@@ -29,6 +33,7 @@ public static class AppSession
     public static string WindowFile => Path.Combine(Root, "window.txt");
     public static string MicrophoneFile => Path.Combine(Root, "microphone.wav");
     public static string ServerUrl { get; private set; } = "";
+    private static readonly List<Window> Opened = [];
 
     public static AppBuilder BuildAvaloniaApp()
     {
@@ -47,6 +52,8 @@ public static class AppSession
         File.WriteAllText(Path.Combine(settings, "settings.json"), "{\"ShowOnboarding\": false}");
 
         StartServer();
+        Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => { lock (Opened) Opened.Add(window); });
+        Window.WindowClosedEvent.AddClassHandler<Window>((window, _) => { lock (Opened) Opened.Remove(window); });
 
         App.SetStartupArgs([]);
         return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -61,17 +68,50 @@ public static class AppSession
         var auth = Get<IAuthenticationService>();
         if (await auth.IsAuthenticatedAsync())
             return;
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var verifier = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var page = await http.GetAsync($"{ServerUrl}/auth/desktop?platform=windows&code_challenge={challenge}&state=s");
-        var code = System.Web.HttpUtility.ParseQueryString(page.Headers.Location!.Query)["code"];
-        var exchange = await http.PostAsJsonAsync($"{ServerUrl}/api/desktop/pairing/exchange", new { code, verifier });
-        var data = (await exchange.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
+        var data = await PairAsync();
         await Get<ICredentialService>().SaveTokenAsync(data.GetProperty("token").GetString()!);
         await Get<ICredentialService>().SaveUserEmailAsync(data.GetProperty("email").GetString()!);
         Assert.True(await auth.IsAuthenticatedAsync());
     }
+
+    /// <summary>The sign-in page and the code exchange, for the member the login hint names (default: the stand-in member).</summary>
+    public static async Task<JsonElement> PairAsync(string loginHint = "")
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var verifier = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var page = await http.GetAsync($"{ServerUrl}/auth/desktop?platform=windows&code_challenge={challenge}&state=s&login_hint={loginHint}");
+        var code = System.Web.HttpUtility.ParseQueryString(page.Headers.Location!.Query)["code"];
+        var exchange = await http.PostAsJsonAsync($"{ServerUrl}/api/desktop/pairing/exchange", new { code, verifier });
+        return (await exchange.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
+    }
+
+    /// <summary>What the stand-in server kept (GET /_stand-in/state).</summary>
+    public static async Task<JsonElement> ServerStateAsync()
+    {
+        using var http = new HttpClient();
+        return await http.GetFromJsonAsync<JsonElement>($"{ServerUrl}/_stand-in/state");
+    }
+
+    /// <summary>Waits for the app's window with this title to be open.</summary>
+    public static async Task<Window> WindowAsync(string title)
+    {
+        Window? window = null;
+        await WaitUntilAsync(() => (window = OpenWindows.LastOrDefault(w => w.Title == title)) != null);
+        return window!;
+    }
+
+    public static IReadOnlyList<Window> OpenWindows
+    {
+        get { lock (Opened) return Opened.ToArray(); }
+    }
+
+    /// <summary>A control in the window's visual tree, by its accessible name or, for buttons, its text.</summary>
+    public static T Named<T>(Visual root, string name) where T : Control => root.GetVisualDescendants().OfType<T>()
+        .First(c => AutomationProperties.GetName(c) == name
+            || c is ContentControl { Content: var content } && (content as string ?? (content as TextBlock)?.Text) == name);
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     public static T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
 

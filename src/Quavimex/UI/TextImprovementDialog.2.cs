@@ -344,7 +344,7 @@ public sealed class TextImprovementDialog
             IsClosed = true;
             Closed?.Invoke(this, EventArgs.Empty);
         };
-        _window.KeyDown += Window_KeyDown;
+        _window.AddHandler(InputElement.KeyDownEvent, Window_KeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 
         SetGeneratedCandidate(improvedCandidate);
         UpdateButtonStates();
@@ -1644,6 +1644,7 @@ public sealed class TextImprovementDialog
         }
         else if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control))
         {
+            e.Handled = true;
             if (_options.ShowRewriteButton && string.IsNullOrWhiteSpace(ImprovedText))
             {
                 await RegenerateAsync();
@@ -1652,8 +1653,6 @@ public sealed class TextImprovementDialog
             {
                 CloseWithAction(_options.PrimaryAction);
             }
-
-            e.Handled = true;
         }
     }
 
