@@ -46,12 +46,12 @@ public class MMDevice
 
     public string FriendlyName => WavePath is null ? "Stand-in microphone" : $"Stand-in microphone ({Path.GetFileName(WavePath)})";
 
-    // The WAV file this microphone hears; null = silence.
+    // The WAV file this microphone hears; null (unset, or no such file) = silence.
     internal string? WavePath { get; }
 
     internal static MMDevice StandInMicrophone()
     {
         var path = Environment.GetEnvironmentVariable("QUAVIMEX_STANDIN_MICROPHONE");
-        return new MMDevice(string.IsNullOrEmpty(path) ? null : path);
+        return new MMDevice(string.IsNullOrEmpty(path) || !File.Exists(path) ? null : path);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for NAudio.Wasapi's WasapiCapture: records from the stand-in microphone, i.e. delivers the WAV file's data
 // in real time in ~100 ms DataAvailable chunks in the file's own format, then silence, until StopRecording
-// (silence only, 48 kHz IEEE float stereo like a shared-mode WASAPI device, when no file is set).
+// (silence only, 48 kHz IEEE float stereo like a shared-mode WASAPI device, when no file is set or there is none).
 // Events are raised on the capture thread, as WASAPI capture does.
 using NAudio.CoreAudioApi;
 

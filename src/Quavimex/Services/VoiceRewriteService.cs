@@ -1016,7 +1016,7 @@ namespace Quavimex.Services
 
         private async Task ApplyVoiceDialogResultAsync(TextImprovementDialog dialog)
         {
-            if (dialog.Action == TextImprovementDialogAction.None ||
+            if (dialog.Action is TextImprovementDialogAction.None or TextImprovementDialogAction.Cancel ||
                 string.IsNullOrWhiteSpace(dialog.ImprovedText))
             {
                 await RecordVoiceCandidateFeedbackAsync(

@@ -171,7 +171,7 @@ public sealed class VoiceDictationHud
         _renderedSubtitleHighlightStart = highlightStart;
         _renderedSubtitleHighlightLength = highlightLength;
         // Reset Text so `HasComplexContent` is false before mutating Inlines.
-        _subtitleText.Text = text;
+        _subtitleText.Text = null;
         var inlines = _subtitleText.Inlines;
         if (inlines is null)
         {
