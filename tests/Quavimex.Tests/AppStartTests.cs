@@ -37,12 +37,14 @@ public class AppStartTests
         EventHandler handler = (_, e) => pressed.Add(((HotkeyPressedEventArgs)e).Action);
         var hotkeys = AppSession.Get<IHotkeyService>();
         hotkeys.HotkeyPressed += handler;
+        File.WriteAllText(AppSession.WindowFile, ""); // the review rewrite it starts then ends at "Select text first"
         try
         {
             Assert.True(StandInShell.PressKeys(0x2 | 0x4, 'P')); // Ctrl+Shift+P, the review rewrite's default
             Assert.False(StandInShell.PressKeys(0x2, 'P'));
             await AppSession.WaitUntilAsync(() => pressed.Count > 0);
             Assert.Equal([AppHotkeyAction.RewriteSelection], pressed);
+            await AppSession.WaitUntilAsync(() => !AppSession.Get<ITextRewriteService>().IsProcessing);
         }
         finally
         {
