@@ -138,6 +138,7 @@ public class RewriteJobsTests
         Click(Named<Button>(dialog, "Like rewrite"));
         await LastRewriteAsync(feedback: 1);
         Click(Named<Button>(dialog, "Dislike rewrite"));
+        await LastRewriteAsync(feedback: 2);
 
         Click(Named<Button>(dialog, "Generate another result"));
         await WaitUntilAsync(() => improved.Text == "We cannot go. I am sorry.");

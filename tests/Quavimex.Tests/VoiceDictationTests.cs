@@ -113,8 +113,8 @@ public class VoiceDictationTests
             microphone.SelectedIndex = 1;
             await AppSession.WaitUntilAsync(() => File.ReadAllText(SettingsFile).Contains("\"SelectedAudioInputDeviceId\": \"standin-microphone\""));
             Assert.Contains($"\"VoiceResultMode\": {(int)VoiceResultMode.TranscriptOnly}", File.ReadAllText(SettingsFile));
-            Assert.Null(Dialog!.CurrentCandidate!.RewriteId);
-            Assert.Equal(Dialog.OriginalText, Dialog.ImprovedText);
+            await AppSession.WaitUntilAsync(() => Dialog!.CurrentCandidate!.RewriteId is null);
+            Assert.Equal(Dialog!.OriginalText, Dialog.ImprovedText);
 
             // Record again opens a new session; cancel in the HUD ends it with no window left.
             var before = NewSessions(state).Count;
