@@ -21,62 +21,29 @@ public sealed class WindowsThemeVariantService : IDisposable
 
     private readonly Application _application;
     private readonly IPlatformSettings? _platformSettings;
-    private bool _disposed;
 
     public WindowsThemeVariantService(Application application)
     {
-        _application = application ?? throw new ArgumentNullException(nameof(application));
+        _application = application;
         _platformSettings = application.PlatformSettings;
         if (_platformSettings is null)
-        {
-            AppLogger.Warn("Platform settings unavailable; the theme follows Avalonia's default", "Theme");
             return;
-        }
 
         _platformSettings.ColorValuesChanged += OnColorValuesChanged;
-        try
-        {
-            Apply(_platformSettings.GetColorValues());
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Warn("Could not read the system theme", ex, "Theme");
-        }
+        Apply(_platformSettings.GetColorValues());
     }
 
     public void Dispose()
     {
-        if (_disposed)
-        {
-            return;
-        }
-
-        _disposed = true;
         if (_platformSettings is not null)
-        {
             _platformSettings.ColorValuesChanged -= OnColorValuesChanged;
-        }
     }
 
     private void OnColorValuesChanged(object? sender, PlatformColorValues values)
-    {
-        if (Dispatcher.UIThread.CheckAccess())
-        {
-            Apply(values);
-        }
-        else
-        {
-            Dispatcher.UIThread.Post(() => Apply(values));
-        }
-    }
+        => Dispatcher.UIThread.Post(() => Apply(values));
 
     private void Apply(PlatformColorValues values)
     {
-        if (_disposed)
-        {
-            return;
-        }
-
         var variant = values.ContrastPreference == ColorContrastPreference.High
             ? HighContrast
             : values.ThemeVariant == PlatformThemeVariant.Dark
