@@ -41,7 +41,7 @@ public class VelopackUpdateService : IUpdateService
 
     public async Task StartBackgroundUpdateCheckAsync()
     {
-        _updateTimer = new Timer(async _ => await CheckForUpdatesAsync(), null, TimeSpan.FromSeconds(10), TimeSpan.FromHours(4));
+        _updateTimer = new Timer(_ => _ = CheckForUpdatesAsync(), null, TimeSpan.FromSeconds(10), TimeSpan.FromHours(4));
         await Task.CompletedTask;
     }
 
@@ -89,6 +89,7 @@ public class VelopackUpdateService : IUpdateService
         {
             OnUpdateStatusChanged(UpdateStatus.Failed, $"Update check failed: {ex.Message}");
             AppLogger.Error("Update check failed", ex);
+            throw;
         }
         finally
         {
