@@ -56,6 +56,7 @@ public static class AppSession
         Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => { lock (Opened) Opened.Add(window); });
         Window.WindowClosedEvent.AddClassHandler<Window>((window, _) => { lock (Opened) Opened.Remove(window); });
 
+        Velopack.VelopackApp.Build().Run();
         App.SetStartupArgs([]);
         return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
