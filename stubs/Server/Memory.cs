@@ -200,11 +200,12 @@ public static partial class Memory
             }
         });
 
-        // Clear personal memory: rules, evidence and suggestions. Settings and workspace rules stay.
+        // Clear personal memory: rules, evidence and suggestions, and learning turns off. Workspace rules stay.
         app.MapDelete("/api/v2/memory", () =>
         {
             lock (Gate)
             {
+                _mode = "off";
                 Personal.Clear();
                 Evidence.Clear();
                 Suggestions.Clear();
