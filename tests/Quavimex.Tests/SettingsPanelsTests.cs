@@ -35,8 +35,8 @@ public class SettingsPanelsTests
             var rows = Field<StackPanel>(panel, "_rulesHost")!;
             await WaitUntilAsync(() => Row(rows, lead.Instruction) != null && Row(rows, brief.Instruction) != null);
 
-            Select(Field<ComboBox>(panel, "_modePicker")!, "Secure cloud fallback");
-            Select(Field<ComboBox>(panel, "_activationPicker")!, "Learn automatically");
+            SettingsWindowTests.Select(Field<ComboBox>(panel, "_modePicker")!, "Secure cloud fallback");
+            SettingsWindowTests.Select(Field<ComboBox>(panel, "_activationPicker")!, "Learn automatically");
             Click(Field<Button>(window, "_saveButton")!);
             await WaitUntilAsync(() => settings.MemoryLearningActivationMode == MemoryActivationMode.Automatic);
             var saved = Memory().GetProperty("settings");
@@ -146,8 +146,7 @@ public class SettingsPanelsTests
         var panel = Field<ConnectionsSettingsPanel>(window, "_connectionsPanel")!;
         try
         {
-            Click(window.GetLogicalDescendants().OfType<Button>().First(b =>
-                b.Content is StackPanel stack && stack.Children.OfType<TextBlock>().Any(t => t.Text == "Refresh")));
+            Click(SettingsWindowTests.IconButton(window, "Refresh"));
             await WaitUntilAsync(() => Rows(panel).Contains("Notion. Connected. Acme · 1 approved source")
                 && Rows(panel).Any(name => name?.StartsWith("Guide. Notion · https://notion.example/guide. page · Last fetch: ok") == true));
 
@@ -168,8 +167,6 @@ public class SettingsPanelsTests
             SettingsWindowTests.Close();
         }
     }
-
-    private static void Select(ComboBox box, string title) => box.SelectedItem = box.Items.First(item => item?.ToString() == title);
 
     private static Control? Row(StackPanel rows, string instruction) => rows.GetLogicalDescendants().OfType<Grid>()
         .FirstOrDefault(g => AutomationProperties.GetName(g)?.StartsWith(instruction + ". ") == true);

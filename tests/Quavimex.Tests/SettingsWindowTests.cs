@@ -46,11 +46,9 @@ public class SettingsWindowTests
 
             var save = Field<Button>(window, "_saveButton")!;
             Assert.False(save.IsEnabled);
-            var voice = Field<ComboBox>(window, "_voiceResultModeComboBox")!;
-            voice.SelectedItem = voice.Items.First(item => item?.ToString() == "Insert transcript");
+            Select(Field<ComboBox>(window, "_voiceResultModeComboBox")!, "Insert transcript");
             Assert.True(save.IsEnabled);
-            var microphones = Field<ComboBox>(window, "_audioInputComboBox")!;
-            microphones.SelectedItem = microphones.Items.First(item => item?.ToString() == "Stand-in microphone");
+            Select(Field<ComboBox>(window, "_audioInputComboBox")!, "Stand-in microphone");
             Field<CheckBox>(window, "_launchAtStartupCheckBox")!.IsChecked = false;
             Click(save);
             await WaitUntilAsync(() => !save.IsEnabled && Text(window, "_statusTitleText") == "Saved");
@@ -59,8 +57,7 @@ public class SettingsWindowTests
 
             // A prompt added on the web shows after the header Refresh.
             var styles = Field<ComboBox>(window, "_promptComboBox")!;
-            Click(window.GetLogicalDescendants().OfType<Button>().First(b =>
-                b.Content is StackPanel stack && stack.Children.OfType<TextBlock>().Any(t => t.Text == "Refresh")));
+            Click(IconButton(window, "Refresh"));
             await WaitUntilAsync(() => Text(window, "_statusTitleText") == "Refreshed" && styles.Items.Any(item => item?.ToString() == "Board memo"));
         }
         finally
@@ -83,7 +80,7 @@ public class SettingsWindowTests
         var canvas = $" {(int)AppHotkeyAction.CanvasRewrite} ";
         try
         {
-            Click(ShortcutButton(window, "Change"));
+            Click(IconButton(window, "Change", nameof(AppHotkeyAction.CanvasRewrite)));
             window.KeyPressQwerty(PhysicalKey.J, RawInputModifiers.None);
             Assert.Equal("Modifier required", Text(window, "_statusTitleText"));
             Assert.Equal("Ctrl+Shift+K", settings.CanvasRewriteHotkey.ToString());
@@ -93,7 +90,7 @@ public class SettingsWindowTests
             Assert.Equal("Ctrl+Alt+J", settings.CanvasRewriteHotkey.ToString());
             Assert.Contains(canvas + "3 74", HotkeyTable()); // MOD_ALT | MOD_CONTROL, 'J'
 
-            Click(ShortcutButton(window, "Clear"));
+            Click(IconButton(window, "Clear", nameof(AppHotkeyAction.CanvasRewrite)));
             await WaitUntilAsync(() => Text(window, "_canvasShortcutText") == "Not assigned");
             Assert.Equal(Keys.None, settings.CanvasRewriteHotkey.Key);
             Assert.DoesNotContain(canvas, HotkeyTable());
@@ -158,8 +155,11 @@ public class SettingsWindowTests
         window?.Close();
     }
 
-    private static Button ShortcutButton(MainWindow window, string text) => window.GetLogicalDescendants().OfType<Button>().First(b =>
-        b.Tag as string == nameof(AppHotkeyAction.CanvasRewrite) && b.Content is StackPanel stack && stack.Children.OfType<TextBlock>().Any(t => t.Text == text));
+    /// <summary>A window button with an icon and this text (for Change and Clear, the Canvas rewrite row's).</summary>
+    internal static Button IconButton(MainWindow window, string text, string? tag = null) => window.GetLogicalDescendants().OfType<Button>()
+        .First(b => b.Tag as string == tag && b.Content is StackPanel stack && stack.Children.OfType<TextBlock>().Any(t => t.Text == text));
+
+    internal static void Select(ComboBox box, string title) => box.SelectedItem = box.Items.First(item => item?.ToString() == title);
 
     private static string? Text(MainWindow window, string field) => Field<TextBlock>(window, field)!.Text;
 
