@@ -25,6 +25,8 @@ public class OnboardingAndLearningTests
         var before = (settings.WritingStyle, settings.SelectedWorkflowId, settings.ShowOnboarding, JsonSerializer.Serialize(settings.GettingStarted));
         var balloons = StandInShell.Balloons.Count;
         var rule = "";
+        var memory = await Get<IApiService>().GetMemorySettingsAsync();
+        var memoryBefore = (memory.MemoryMode, memory.MemoryActivationMode, settings.MemoryLearningMode, settings.MemoryLearningActivationMode);
         try
         {
             var skipped = Get<IOnboardingService>().ShowOnboardingAsync();
@@ -34,12 +36,16 @@ public class OnboardingAndLearningTests
             Assert.DoesNotContain(StandInShell.Balloons.Skip(balloons), b => b.Title == "Now try it in Slack or Mail");
 
             settings.GettingStarted = new GettingStartedState();
+            // On-device memory, here and on the server: a starter rule switches it to cloud suggestions.
+            (memory.MemoryMode, memory.MemoryActivationMode, settings.MemoryLearningMode) = (MemoryMode.OnDevice, MemoryActivationMode.Automatic, MemoryMode.OnDevice);
+            await Get<IApiService>().UpdateMemorySettingsAsync(memory);
             var shown = Get<IOnboardingService>().ShowOnboardingAsync();
             var window = await WindowAsync("Welcome to Quavimex");
             Button chip = null!;
             await WaitUntilAsync(() => (chip = Named<Button>(window, "Lead with the answer, then the reasons.")) != null);
             Click(chip);
             await WaitUntilAsync(() => settings.GettingStarted.AddedStarterRule);
+            Assert.Equal((MemoryMode.Cloud, MemoryActivationMode.Suggest), (settings.MemoryLearningMode, settings.MemoryLearningActivationMode));
             rule = (await ServerStateAsync()).GetProperty("memory").GetProperty("rules").EnumerateArray()
                 .Single(item => item.GetProperty("instruction").GetString() == "Lead with the answer, then the reasons.").GetProperty("id").ToString();
             Click(ButtonWithText(window, "Formal"));
@@ -73,6 +79,8 @@ public class OnboardingAndLearningTests
                 await Get<IApiService>().DeleteMemoryRuleAsync(int.Parse(rule));
             (settings.WritingStyle, settings.SelectedWorkflowId, settings.ShowOnboarding) = (before.WritingStyle, before.SelectedWorkflowId, before.ShowOnboarding);
             settings.GettingStarted = JsonSerializer.Deserialize<GettingStartedState>(before.Item4)!;
+            (memory.MemoryMode, memory.MemoryActivationMode, settings.MemoryLearningMode, settings.MemoryLearningActivationMode) = memoryBefore;
+            await Get<IApiService>().UpdateMemorySettingsAsync(memory);
             await Get<ISettingsService>().SaveSettingsAsync(settings);
         }
     }
