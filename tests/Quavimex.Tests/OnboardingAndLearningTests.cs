@@ -48,7 +48,9 @@ public class OnboardingAndLearningTests
             Assert.Equal((MemoryMode.Cloud, MemoryActivationMode.Suggest), (settings.MemoryLearningMode, settings.MemoryLearningActivationMode));
             rule = (await ServerStateAsync()).GetProperty("memory").GetProperty("rules").EnumerateArray()
                 .Single(item => item.GetProperty("instruction").GetString() == "Lead with the answer, then the reasons.").GetProperty("id").ToString();
-            Click(ButtonWithText(window, "Formal"));
+            Button formal = null!;
+            await WaitUntilAsync(() => (formal = ButtonWithText(window, "Formal")) != null);
+            Click(formal);
             await WaitUntilAsync(() => settings.WritingStyle == "formal");
 
             Click(Named<Button>(window, "Next"));
@@ -73,6 +75,7 @@ public class OnboardingAndLearningTests
         }
         finally
         {
+            await WaitUntilAsync(() => !Get<ITextRewriteService>().IsProcessing); // the last rewrite restores the clipboard
             foreach (var open in OpenWindows.Where(w => w.Title == "Welcome to Quavimex"))
                 open.Close();
             if (rule.Length > 0)
@@ -139,6 +142,7 @@ public class OnboardingAndLearningTests
         }
         finally
         {
+            await WaitUntilAsync(() => !Get<ITextRewriteService>().IsProcessing); // the last rewrite restores the clipboard
             foreach (var id in rules)
                 await api.DeleteMemoryRuleAsync(id);
             (remote.MemoryMode, remote.MemoryActivationMode) = (before.MemoryMode, before.MemoryActivationMode);
@@ -179,6 +183,7 @@ public class OnboardingAndLearningTests
         }
         finally
         {
+            await WaitUntilAsync(() => !Get<ITextRewriteService>().IsProcessing); // the last rewrite restores the clipboard
             (settings.WritingStyle, settings.RememberRewriteTargetsPerApp, settings.AppRewriteTargets, settings.RewriteCoaching) = before;
             await Get<ISettingsService>().SaveSettingsAsync(settings);
             await coaching.ResetAsync();

@@ -48,7 +48,7 @@ public class SettingsWindowTests
             Assert.False(save.IsEnabled);
             Select(Field<ComboBox>(window, "_voiceResultModeComboBox")!, "Insert transcript");
             Assert.True(save.IsEnabled);
-            Select(Field<ComboBox>(window, "_audioInputComboBox")!, "Stand-in microphone");
+            Field<ComboBox>(window, "_audioInputComboBox")!.SelectedIndex = 1; // the stand-in microphone, after "System default"
             Field<CheckBox>(window, "_launchAtStartupCheckBox")!.IsChecked = false;
             Click(save);
             await WaitUntilAsync(() => !save.IsEnabled && Text(window, "_statusTitleText") == "Saved");
