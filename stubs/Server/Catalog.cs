@@ -1,7 +1,8 @@
 // Stand-in for the Quavimex servers: prompts (writing styles and custom prompts), workflows and the
 // member's plan. A plain stand-in with no language model: each prompt or workflow stands for a fixed
 // sequence of the deterministic steps in Writing.cs. The plan is a free plan whose usage counts each member's
-// rewrites; it includes workflows until POST /_stand-in/plan takes them out.
+// rewrites; it includes workflows until POST /_stand-in/plan takes them out, and the same endpoint can start a
+// Pro trial and end it (back to the free plan).
 // Prompts and workflows are read by the app with default (case-sensitive) JSON options: names are exact.
 using System.Text.Json.Nodes;
 
@@ -35,6 +36,7 @@ public static class Catalog
     public static readonly int RewriteLimit = EnvInt("QUAVIMEX_STUB_FREE_REWRITES", 30);
     public static readonly int CharacterLimit = EnvInt("QUAVIMEX_STUB_CHARACTER_LIMIT", 2000);
     private static bool _workflowsIncluded = true;
+    private static DateTimeOffset? _trialEndsAt;
     private static readonly Dictionary<string, int> Used = new(StringComparer.OrdinalIgnoreCase);
     private static string _month = CurrentMonth();
 
@@ -111,9 +113,14 @@ public static class Catalog
 
         // The member's plan changing on the web: {"workflows": false} takes workflows out of the plan
         // (GET /api/workflows then answers 402, Pro required), {"workflows": true} puts them back.
+        // {"trial_days_left": n} starts a Pro trial that ends in n days (the day count rounded up), {"trial_days_left": 0}
+        // ends it: the member is back on the free plan.
         app.MapPost("/_stand-in/plan", async (HttpRequest request) =>
         {
-            _workflowsIncluded = Http.Bool(await Http.ReadObjectAsync(request), "workflows") ?? _workflowsIncluded;
+            var body = await Http.ReadObjectAsync(request);
+            _workflowsIncluded = Http.Bool(body, "workflows") ?? _workflowsIncluded;
+            if (Http.Num(body, "trial_days_left") is { } days)
+                _trialEndsAt = days > 0 ? DateTimeOffset.UtcNow.AddDays(days) : null;
             return Http.Json(Snapshot());
         });
     }
@@ -176,7 +183,16 @@ public static class Catalog
         }
     }
 
-    public static Dictionary<string, object?> PlanJson() => new()
+    public static Dictionary<string, object?> PlanJson() => _trialEndsAt is { } ends && ends > DateTimeOffset.UtcNow ? new()
+    {
+        ["type"] = "pro",
+        ["trialing"] = true,
+        ["trial_days_left"] = (int)Math.Ceiling((ends - DateTimeOffset.UtcNow).TotalDays),
+        ["trial_ends_at"] = Http.Iso(ends),
+        ["trial_name"] = "Pro trial",
+        ["character_limit"] = CharacterLimit,
+        ["seat_limit"] = 1,
+    } : new()
     {
         ["type"] = "free",
         ["trialing"] = false,

@@ -6,7 +6,7 @@
  * - One "other app" window, the foreground window, handle 0x00010010. Its text is the
  *   file named by $QUAVIMEX_STANDIN_WINDOW (UTF-8), always all selected; its title is
  *   "<file name> - Editor" ("Editor" when the variable is unset).
- * - keybd_event tracks key state; Ctrl+C copies the window's text to STATE/clipboard.txt
+ * - keybd_event and mouse_event track key and mouse-button state; Ctrl+C copies the window's text to STATE/clipboard.txt
  *   (deleting clipboard.html), Ctrl+V writes clipboard.txt over the window's file.
  * - RegisterHotKey/UnregisterHotKey keep this process's table and rewrite
  *   STATE/hotkeys-<pid>.txt ("<hwnd> <id> <fsModifiers> <vk>" per line, decimal).
@@ -22,6 +22,7 @@
 #define _GNU_SOURCE
 #include "standin.h"
 
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -214,6 +215,25 @@ STANDIN_EXPORT void keybd_event(uint8_t bVk, uint8_t bScan, uint32_t dwFlags, ui
     errno = 0;
 }
 
+/* void mouse_event(uint dwFlags, int dx, int dy, uint dwData, nuint dwExtraInfo): the mouse buttons' state,
+ * which GetAsyncKeyState reports (VK_LBUTTON 0x01, VK_RBUTTON 0x02, VK_MBUTTON 0x04); the WinForms
+ * stand-in's shell calls it for the pointer's presses and releases. */
+STANDIN_EXPORT void mouse_event(uint32_t dwFlags, int32_t dx, int32_t dy, uint32_t dwData, uintptr_t dwExtraInfo)
+{
+    (void)dx; (void)dy; (void)dwData; (void)dwExtraInfo;
+    pthread_mutex_lock(&g_lock);
+    for (int i = 0; i < 3; i++) {          /* LEFTDOWN 0x2/UP 0x4, RIGHTDOWN 0x8/UP 0x10, MIDDLEDOWN 0x20/UP 0x40 */
+        int vk = i == 0 ? 0x01 : i == 1 ? 0x02 : 0x04;
+        if (dwFlags & (0x2u << (2 * i)))
+            g_key_down[vk] = 1;
+        if (dwFlags & (0x4u << (2 * i)))
+            g_key_down[vk] = 0;
+    }
+    g_last_input_tick = tick_count();
+    pthread_mutex_unlock(&g_lock);
+    errno = 0;
+}
+
 /* [DllImport("user32.dll", EntryPoint = "GetAsyncKeyState")] short GetAsyncKeyState(int virtualKey) */
 STANDIN_EXPORT int16_t GetAsyncKeyState(int32_t vKey)
 {
@@ -241,11 +261,53 @@ STANDIN_EXPORT void *GetForegroundWindow(void)
     return (void *)FOREGROUND_HWND;
 }
 
+/* An X11 window (the app's Avalonia windows) gets the keyboard focus, as the foreground window does on Windows:
+ * on a display with no window manager nothing else activates it. libX11 is loaded when first needed; X errors
+ * (e.g. a window already gone) are ignored while these calls run. */
+static int ignore_x_error(void *display, void *event) { (void)display; (void)event; return 0; }
+
+static void focus_x11_window(unsigned long window)
+{
+    static void *(*open_display)(const char *);
+    static void *display;
+    static int tried;
+    if (!tried) {
+        tried = 1;
+        void *x11 = getenv("DISPLAY") ? dlopen("libX11.so.6", RTLD_NOW | RTLD_LOCAL) : NULL;
+        open_display = x11 ? (void *(*)(const char *))dlsym(x11, "XOpenDisplay") : NULL;
+        display = open_display ? open_display(NULL) : NULL;
+    }
+    if (!display)
+        return;
+    void *x11 = dlopen("libX11.so.6", RTLD_NOW | RTLD_NOLOAD);
+    void *(*set_handler)(void *) = (void *(*)(void *))dlsym(x11, "XSetErrorHandler");
+    int (*raise)(void *, unsigned long) = (int (*)(void *, unsigned long))dlsym(x11, "XRaiseWindow");
+    int (*focus)(void *, unsigned long, int, unsigned long) = (int (*)(void *, unsigned long, int, unsigned long))dlsym(x11, "XSetInputFocus");
+    int (*sync)(void *, int) = (int (*)(void *, int))dlsym(x11, "XSync");
+    void *previous = set_handler((void *)ignore_x_error);
+    for (int attempt = 0; attempt < 10; attempt++) {   /* a window just shown may not be mapped yet */
+        raise(display, window);
+        focus(display, window, 1 /* RevertToPointerRoot */, 0 /* CurrentTime */);
+        sync(display, 0);
+        int (*get_focus)(void *, unsigned long *, int *) = (int (*)(void *, unsigned long *, int *))dlsym(x11, "XGetInputFocus");
+        unsigned long focused = 0;
+        int revert = 0;
+        get_focus(display, &focused, &revert);
+        if (focused == window)
+            break;
+        usleep(20000);
+    }
+    set_handler(previous);
+    dlclose(x11);
+}
+
 /* [DllImport("user32.dll")] bool SetForegroundWindow(nint hWnd) */
 STANDIN_EXPORT BOOL SetForegroundWindow(void *hWnd)
 {
     if (!hWnd)
         return standin_fail(ERROR_INVALID_WINDOW_HANDLE, FALSE);
+    if ((intptr_t)hWnd != FOREGROUND_HWND)
+        focus_x11_window((unsigned long)(intptr_t)hWnd);
     errno = 0;
     return TRUE;
 }

@@ -60,6 +60,9 @@ internal sealed class NotificationAreaWindow : AvWindow
             Margin = new Thickness(4),
             Children = { _iconBox, new AvStackPanel { Margin = new Thickness(2, 6, 2, 2), Children = { _caption, _balloon } } },
         };
+        // Every press in the area is a press of the pointer's button there (the icon's presses raise its clicks too).
+        AddHandler(PointerPressedEvent, (_, e) => SetButton(e, true), Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(PointerReleasedEvent, (_, e) => SetButton(e, false), Avalonia.Interactivity.RoutingStrategies.Tunnel);
         KeyDown += OnKeyDown;
         SizeChanged += (_, _) => PlaceBottomRight();
         Opened += (_, _) => PlaceBottomRight();
@@ -89,6 +92,22 @@ internal sealed class NotificationAreaWindow : AvWindow
     }
 
     public void HideBalloon() => _balloon.IsVisible = false;
+
+    /// <summary>The icon's centre on the screen, in pixels.</summary>
+    public System.Drawing.Point IconCenter()
+    {
+        var point = _iconBox.PointToScreen(new Point(_iconBox.Bounds.Width / 2, _iconBox.Bounds.Height / 2));
+        return new System.Drawing.Point(point.X, point.Y);
+    }
+
+    private void SetButton(PointerEventArgs e, bool down)
+    {
+        var point = this.PointToScreen(e.GetPosition(this));
+        StandInShell.MovePointer(new System.Drawing.Point(point.X, point.Y));
+        var right = e is PointerReleasedEventArgs up ? up.InitialPressMouseButton == MouseButton.Right
+            : e.GetCurrentPoint(this).Properties.IsRightButtonPressed;
+        StandInShell.SetButton(right ? MouseButtons.Right : MouseButtons.Left, down);
+    }
 
     private void PlaceBottomRight()
     {

@@ -87,7 +87,12 @@ public sealed class NotifyIcon : Component
     internal void PerformMouseClick(MouseButtons button)
     {
         if (_visible)
-            StandInFiles.OnUi(() => MouseClick?.Invoke(this, new MouseEventArgs(button, 1, 0, 0, 0)));
+            StandInFiles.OnUi(() =>
+            {
+                if (_window?.IconCenter() is { } point)
+                    StandInShell.MovePointer(point);
+                MouseClick?.Invoke(this, new MouseEventArgs(button, 1, 0, 0, 0));
+            });
     }
 
     internal void PerformMouseDoubleClick()

@@ -1,5 +1,6 @@
 // Stand-in for Windows Forms' Cursor, Screen and Control.MousePosition: one 1280x800 screen whose working area
-// is 0,0,1280,760 (a 40 px taskbar at the bottom), with the mouse pointer resting at its centre.
+// is 0,0,1280,760 (a 40 px taskbar at the bottom), with the mouse pointer where the stand-in shell last put it
+// (StandInShell.Pointer: the screen's centre until a click moves it).
 using System.ComponentModel;
 using System.Drawing;
 
@@ -7,7 +8,7 @@ namespace System.Windows.Forms;
 
 public sealed class Cursor
 {
-    public static Point Position => new(640, 400);
+    public static Point Position => StandInShell.Pointer;
 }
 
 public sealed class Screen

@@ -1,6 +1,9 @@
 // Stand-in for the user's part of the Windows shell, for a person through the stand-in notification area and for tests:
-// the visible notification-area icons, clicks on them and on their balloons, the balloons shown, and hotkey presses.
+// the visible notification-area icons, clicks on them and on their balloons, the balloons shown, hotkey presses,
+// and the mouse pointer: where it is (Cursor.Position) and which buttons are down (user32's GetAsyncKeyState).
+using System.Drawing;
 using System.Globalization;
+using System.Runtime.InteropServices;
 
 namespace System.Windows.Forms;
 
@@ -9,6 +12,7 @@ public static class StandInShell
     private const int WM_HOTKEY = 0x0312;
     private static readonly List<NotifyIcon> Icons = new();
     private static readonly List<(string Title, string Text)> BalloonList = new();
+    private static Point _pointer = new(640, 400);
 
     /// <summary>The notification-area icons that are visible now, in the order they became visible.</summary>
     public static IReadOnlyList<NotifyIcon> VisibleIcons
@@ -22,7 +26,23 @@ public static class StandInShell
         get { lock (BalloonList) return BalloonList.ToArray(); }
     }
 
-    /// <summary>A single click on the icon: raises MouseClick (on the UI thread) when the icon is visible.</summary>
+    /// <summary>Where the mouse pointer is: the screen's centre until a click moves it.</summary>
+    public static Point Pointer
+    {
+        get { lock (Icons) return _pointer; }
+    }
+
+    /// <summary>A click at a screen point away from the icons: the pointer moves there and the button is held
+    /// down for 200 ms, as a person's click is.</summary>
+    public static void ClickAt(Point point, MouseButtons button)
+    {
+        MovePointer(point);
+        SetButton(button, true);
+        _ = Task.Delay(200).ContinueWith(_ => SetButton(button, false));
+    }
+
+    /// <summary>A single click on the icon: the pointer moves onto the icon, and MouseClick is raised (on the UI
+    /// thread) when the icon is visible.</summary>
     public static void Click(NotifyIcon icon, MouseButtons button) => icon.PerformMouseClick(button);
 
     /// <summary>The second click of a double click: raises MouseDoubleClick with the left button.
@@ -56,6 +76,19 @@ public static class StandInShell
         }
         return false;
     }
+
+    internal static void MovePointer(Point point)
+    {
+        lock (Icons)
+            _pointer = point;
+    }
+
+    // The button's state as user32's GetAsyncKeyState reports it (mouse_event of the user32 stand-in).
+    internal static void SetButton(MouseButtons button, bool down) =>
+        mouse_event((button == MouseButtons.Right ? 0x8u : 0x2u) << (down ? 0 : 1), 0, 0, 0, 0);
+
+    [DllImport("user32.dll")]
+    private static extern void mouse_event(uint dwFlags, int dx, int dy, uint dwData, nuint dwExtraInfo);
 
     internal static void SetVisible(NotifyIcon icon, bool visible)
     {
