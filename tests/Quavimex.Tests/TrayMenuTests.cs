@@ -38,8 +38,7 @@ public class TrayMenuTests
             Click(Named<Button>(menu, RewriteSpeedPresets.DisplayName(preset)));
             await WaitUntilAsync(() => SavedSettings().Contains(RewriteSpeedPresets.ApiValue(preset)));
             var picker = menu.GetLogicalDescendants().OfType<ComboBox>().Single();
-            var item = picker.Items.OfType<ComboBoxItem>().First(i => i.Tag is TrayMenuAction { IsChecked: false, Text: "Formal" });
-            picker.SelectedItem = item;
+            picker.SelectedItem = picker.Items.OfType<ComboBoxItem>().First(i => i.Tag is TrayMenuAction { IsChecked: false, Text: "Formal" });
             await WaitUntilAsync(() => settings.WritingStyle != style && SavedSettings().Contains($"\"{settings.WritingStyle}\""));
             Assert.Equal("Formal", Get<IPromptService>().GetSelectedRewriteOption(settings.WritingStyle, settings.SelectedWorkflowId)?.Title);
             Assert.True(menu.IsVisible);
@@ -57,6 +56,7 @@ public class TrayMenuTests
             Assert.Equal(["Open Settings", "Show welcome guide", "Check for updates", "About Quavimex", $"Version {Version()}", "Quit Quavimex"],
                 Texts(menu).Where(t => t is not ("Quavimex" or "Running in the background") && t!.Length > 1));
             await Task.Delay(300);
+            Assert.NotNull(Menu); // it stays open until then
             StandInShell.ClickAt(new System.Drawing.Point(menu.Position.X > 600 ? 10 : 1270, 10), MouseButtons.Left);
             await WaitUntilAsync(() => Menu is null);
 
