@@ -162,7 +162,7 @@ public class TrayMenuTests
         await StartedAsync();
         await SignInAsync();
         var settings = await Get<ISettingsService>().GetSettingsAsync();
-        var saved = settings.GettingStarted;
+        var (saved, api, added) = (settings.GettingStarted, Get<IApiService>(), new List<int>());
         settings.GettingStarted = new GettingStartedState { Armed = true };
         await Get<ISettingsService>().SaveSettingsAsync(settings);
         try
@@ -171,9 +171,10 @@ public class TrayMenuTests
 
             // The welcome guide's starter rule, as its "Add" button adds it.
             var onboarding = Get<IOnboardingService>();
-            var rules = await Get<IApiService>().GetStarterRulesAsync();
+            var before = (await api.GetPersonalMemoryRulesAsync()).Select(r => r.Id).ToList();
             var add = onboarding.GetType().GetMethod("AddStarterRuleAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            Assert.True(await (Task<bool>)add.Invoke(onboarding, [rules[0]])!);
+            Assert.True(await (Task<bool>)add.Invoke(onboarding, [(await api.GetStarterRulesAsync())[0]])!);
+            added = (await api.GetPersonalMemoryRulesAsync()).Where(r => !before.Contains(r.Id)).Select(r => r.Id).ToList();
             Assert.Equal(new[] { false, false, true }, await ChecklistAsync());
 
             var menu = await OpenMenuAsync(MouseButtons.Left);
@@ -190,6 +191,8 @@ public class TrayMenuTests
         }
         finally
         {
+            foreach (var id in added)
+                await api.DeleteMemoryRuleAsync(id);
             settings.GettingStarted = saved;
             await Get<ISettingsService>().SaveSettingsAsync(settings);
         }
