@@ -33,6 +33,7 @@ public class AppStartTests
     public async Task PressedHotkeyReachesHotkeyServiceWithItsAction()
     {
         await AppSession.StartedAsync();
+        await AppSession.SignInAsync(); // signed out, the rewrite would start a sign-in that lands during a later test
         var pressed = new List<AppHotkeyAction>();
         EventHandler handler = (_, e) => pressed.Add(((HotkeyPressedEventArgs)e).Action);
         var hotkeys = AppSession.Get<IHotkeyService>();
