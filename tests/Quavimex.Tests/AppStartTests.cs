@@ -72,6 +72,7 @@ public class AppStartTests
     public async Task CredentialServiceSavesReadsAndDeletesTokenAndEmail()
     {
         await AppSession.StartedAsync();
+        await AppSession.Get<IAuthenticationService>().SignOutAsync(); // the app then holds no token, as the store won't
         var credentials = AppSession.Get<ICredentialService>();
         await credentials.SaveTokenAsync("token-123");
         await credentials.SaveUserEmailAsync("user@example.com");
