@@ -116,6 +116,10 @@ public static class AppSession
 
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>The texts the window shows, in visual-tree order.</summary>
+    public static IReadOnlyList<string?> Texts(Visual root) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text).ToList();
+
     public static T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
 
     /// <summary>What the stand-in server kept (GET /_stand-in/state).</summary>

@@ -243,7 +243,4 @@ public class OnboardingAndLearningTests
 
     private static Button ButtonWithText(Window window, string text) => window.GetVisualDescendants().OfType<Button>()
         .First(button => button.GetVisualDescendants().OfType<TextBlock>().Any(block => block.Text == text));
-
-    private static IReadOnlyList<string?> Texts(Window window) =>
-        window.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text).ToList();
 }

@@ -260,9 +260,6 @@ public class RewriteJobsTests
 
     private static bool Idle() => !Get<ITextRewriteService>().IsProcessing;
 
-    private static IReadOnlyList<string?> Texts(Window window) =>
-        window.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text).ToList();
-
     private static string[] Feedback(JsonElement rewrite) => rewrite.GetProperty("feedback").EnumerateArray()
         .Select(item => item.GetProperty("event").GetString() + ":" + item.GetProperty("metadata").GetProperty("source").GetString())
         .ToArray();

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Quavimex.Models;
 using Quavimex.Services;
@@ -27,11 +26,11 @@ public class SignInTests
         await auth.SignOutAsync();
         var (started, completed, pairings) = (Events("sign_in_started"), Events("sign_in_completed"), Pairings());
         var balloons = StandInShell.Balloons.Count;
-        var window = await OpenSettingsAsync("Account");
+        var window = await SettingsWindowTests.OpenAsync("Account");
 
         // The browser stand-in opens the sign-in page; its quavimex:// answer starts a second app, which
         // hands the callback to this one over the pipe.
-        Click(AppSession.Field<Button>(window, "_signInButton")!);
+        AppSession.Click(AppSession.Field<Button>(window, "_signInButton")!);
         await AppSession.WaitUntilAsync(() => Text(window, "_accountTextBox") == Email, 90);
 
         var token = await credentials.GetTokenAsync();
@@ -47,7 +46,7 @@ public class SignInTests
 
         // After a restart the saved token is used as it is.
         Assert.Equal(token, await new AuthenticationService(new CredentialService()).GetAccessTokenAsync());
-        CloseSettings();
+        SettingsWindowTests.Close();
     }
 
     [AvaloniaFact]
@@ -83,9 +82,9 @@ public class SignInTests
         await prompts.RefreshPromptsAsync(force: true);
         var cache = AppSession.Field<string>(prompts, "_cacheFilePath")!;
         Assert.True(File.Exists(cache));
-        var window = await OpenSettingsAsync("Account");
+        var window = await SettingsWindowTests.OpenAsync("Account");
 
-        Click(AppSession.Field<Button>(window, "_signOutButton")!);
+        AppSession.Click(AppSession.Field<Button>(window, "_signOutButton")!);
         await AppSession.WaitUntilAsync(() => Text(window, "_accountTextBox") == "Not signed in");
 
         Assert.Null(await credentials.GetTokenAsync());
@@ -95,7 +94,7 @@ public class SignInTests
         Assert.True(AppSession.Field<Button>(window, "_signInButton")!.IsVisible);
         Assert.False(AppSession.Field<Button>(window, "_signOutButton")!.IsVisible);
         Assert.Equal("Signed out", Text(window, "_statusTitleText"));
-        CloseSettings();
+        SettingsWindowTests.Close();
     }
 
     [AvaloniaFact]
@@ -108,11 +107,11 @@ public class SignInTests
         await prompts.RefreshPromptsAsync(force: true);
         Assert.True(CachedCount(cache, "prompts") > 0);
         Assert.True(CachedCount(cache, "workflows") > 0);
-        var window = await OpenSettingsAsync("Rewrite");
+        var window = await SettingsWindowTests.OpenAsync("Rewrite");
         try
         {
             await SetPlanWorkflowsAsync(false);
-            Click(window.GetLogicalDescendants().OfType<Button>().First(b =>
+            AppSession.Click(window.GetLogicalDescendants().OfType<Button>().First(b =>
                 b.Content is StackPanel stack && stack.Children.OfType<TextBlock>().Any(t => t.Text == "Refresh")));
             await AppSession.WaitUntilAsync(() => Text(window, "_statusTitleText") == "Refreshed");
 
@@ -125,7 +124,7 @@ public class SignInTests
         {
             await SetPlanWorkflowsAsync(true);
             await prompts.RefreshPromptsAsync(force: true);
-            CloseSettings();
+            SettingsWindowTests.Close();
         }
         Assert.NotEmpty(prompts.GetAllWorkflows());
     }
@@ -152,24 +151,6 @@ public class SignInTests
             p => p.GetProperty("id").GetString() == created.Id);
     }
 
-    // A settings window opened anew on that page (one another test left hidden shows its old account state).
-    private static async Task<MainWindow> OpenSettingsAsync(string page)
-    {
-        CloseSettings();
-        App.ShowSettingsWindow(page);
-        var window = AppSession.Field<MainWindow>(Application.Current!, "_mainWindow")!;
-        await AppSession.WaitUntilAsync(() => Text(window, "_accountTextBox") != "Checking...");
-        return window;
-    }
-
-    private static void CloseSettings()
-    {
-        var window = AppSession.Field<MainWindow>(Application.Current!, "_mainWindow");
-        window?.AllowCloseForShutdown();
-        window?.Close();
-    }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static string? Text(MainWindow window, string field) => AppSession.Field<object>(window, field) switch
     {

@@ -69,7 +69,7 @@ public class TrayMenuTests
         }
         finally
         {
-            CloseSettings();
+            SettingsWindowTests.Close();
             (settings.WritingStyle, settings.SelectedWorkflowId, settings.RewriteReasoningEffort) = (style, workflow, effort);
             await Get<ISettingsService>().SaveSettingsAsync(settings);
         }
@@ -86,7 +86,7 @@ public class TrayMenuTests
             Assert.Equal(["Not signed in", "Sign in", "Open Quavimex"], Texts(menu).Where(t => t is not "Quavimex" && t!.Length > 1));
             Click(Row(menu, "Open Quavimex"));
             await WaitUntilAsync(() => Settings() is { IsVisible: true } window && Field<string>(window, "_currentPageKey") == "Account");
-            CloseSettings();
+            SettingsWindowTests.Close();
             menu = await OpenMenuAsync(MouseButtons.Right);
             Assert.Equal("Sign in", Texts(menu).Where(t => t!.Length > 1).ElementAt(2));
             menu.Close();
@@ -322,12 +322,6 @@ public class TrayMenuTests
     private static string Version() => typeof(App).Assembly.GetName().Version!.ToString(3);
 
     private static MainWindow? Settings() => Field<MainWindow>(Application.Current!, "_mainWindow");
-
-    private static void CloseSettings()
-    {
-        Settings()?.AllowCloseForShutdown();
-        Settings()?.Close();
-    }
 
     private static Process StartApp(string home)
     {
