@@ -70,7 +70,9 @@ public class ApiService : IApiService
 
             // Configure request
             var request = CreateEnhanceRequest(input, target, includeVariants, sourceContext, await GetReasoningEffortAsync());
-            var customInstructions = (await _settingsService.GetSettingsAsync()).CustomInstructions;
+            string? customInstructions = null;
+            try { customInstructions = (await _settingsService.GetSettingsAsync()).CustomInstructions; }
+            catch (Exception ex) { AppLogger.Error("Could not read the custom instructions: " + ex.Message, "API"); }
             if (!string.IsNullOrWhiteSpace(customInstructions))
                 request["custom_instructions"] = customInstructions;
 
@@ -83,7 +85,7 @@ public class ApiService : IApiService
             // Create a cancellation token with a 60 second timeout
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
 
-            var response = await _httpClient.PostAsync($"{BaseUrl}{EnhanceEndpoint}", content, cts.Token);
+            using var response = await _httpClient.PostAsync($"{BaseUrl}{EnhanceEndpoint}", content, cts.Token);
 
             if (response.IsSuccessStatusCode)
             {
@@ -159,7 +161,7 @@ public class ApiService : IApiService
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            var response = await _httpClient.PostAsync(
+            using var response = await _httpClient.PostAsync(
                 $"{BaseUrl}{RewritesEndpoint}/{Uri.EscapeDataString(rewriteId)}/variants",
                 content,
                 cts.Token);
@@ -232,7 +234,7 @@ public class ApiService : IApiService
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await _httpClient.PostAsync(
+            using var response = await _httpClient.PostAsync(
                 $"{BaseUrl}{RewritesEndpoint}/{Uri.EscapeDataString(rewriteId)}/feedback",
                 content,
                 cts.Token);
@@ -506,7 +508,7 @@ public class ApiService : IApiService
 
     private async Task<T> SendMemoryAsync<T>(HttpMethod method, string endpoint, object? payload = null)
     {
-        var response = await SendMemoryRequestAsync(method, endpoint, payload);
+        using var response = await SendMemoryRequestAsync(method, endpoint, payload);
         var json = await response.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<T>(json, JsonOptions)
             ?? throw new ApiException("Memory response could not be decoded.", response.StatusCode, json);
@@ -514,7 +516,7 @@ public class ApiService : IApiService
 
     private async Task SendMemoryWithoutResponseAsync(HttpMethod method, string endpoint, object? payload = null)
     {
-        await SendMemoryRequestAsync(method, endpoint, payload);
+        (await SendMemoryRequestAsync(method, endpoint, payload)).Dispose();
     }
 
     private async Task<HttpResponseMessage> SendMemoryRequestAsync(HttpMethod method, string endpoint, object? payload)
@@ -543,6 +545,7 @@ public class ApiService : IApiService
         }
 
         var body = await response.Content.ReadAsStringAsync();
+        response.Dispose();
         throw new ApiException(
             ExtractApiErrorMessage(body, $"Memory request failed (HTTP {(int)response.StatusCode})"),
             response.StatusCode,
@@ -587,7 +590,7 @@ public class ApiService : IApiService
         _httpClient.DefaultRequestHeaders.Authorization = null;
 
         using var cts = new CancellationTokenSource(timeout);
-        var response = await _httpClient.PostAsync($"{BaseUrl}{endpoint}", content, cts.Token);
+        using var response = await _httpClient.PostAsync($"{BaseUrl}{endpoint}", content, cts.Token);
         if (!response.IsSuccessStatusCode)
         {
             AppLogger.Info($"{endpoint} (anonymous) returned HTTP {(int)response.StatusCode}", "API");
@@ -601,7 +604,7 @@ public class ApiService : IApiService
         _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         using var cts = new CancellationTokenSource(timeout);
-        var response = await _httpClient.PostAsync($"{BaseUrl}{endpoint}", content, cts.Token);
+        using var response = await _httpClient.PostAsync($"{BaseUrl}{endpoint}", content, cts.Token);
         if (!response.IsSuccessStatusCode)
         {
             AppLogger.Info($"{endpoint} returned HTTP {(int)response.StatusCode}", "API");
@@ -752,7 +755,7 @@ public class ApiService : IApiService
             AppLogger.Debug($"Calling API: {endpoint}", "API");
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var response = await _httpClient.GetAsync(endpoint, cts.Token);
+            using var response = await _httpClient.GetAsync(endpoint, cts.Token);
 
             AppLogger.Debug($"API Response Status: {response.StatusCode}", "API");
 

@@ -127,13 +127,13 @@ namespace Quavimex.Services
         [GeneratedRegex("\\n{3,}")]
         private static partial Regex MultipleBlankLinesRegex();
 
-        [GeneratedRegex("<\\s*(script|style|iframe|object|embed)\\b[^>]*>.*?<\\s*/\\s*\\1\\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+        [GeneratedRegex("<\\s*(script|style|iframe|object|embed)\\b[^>]*>(?:.*?<\\s*/\\s*\\1\\s*>)?", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
         private static partial Regex DangerousElementRegex();
 
         [GeneratedRegex("\\s+on\\w+\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s>]+)", RegexOptions.IgnoreCase)]
         private static partial Regex EventAttributeRegex();
 
-        [GeneratedRegex("href\\s*=\\s*(\"|')\\s*javascript:[^\"']*\\1", RegexOptions.IgnoreCase)]
+        [GeneratedRegex("href\\s*=\\s*(?:(\"|')\\s*javascript:[^\"']*\\1|javascript:[^\\s>]*)", RegexOptions.IgnoreCase)]
         private static partial Regex JavascriptHrefRegex();
 
         [GeneratedRegex("^```(?:html)?\\s*(?<content>.*?)\\s*```$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]

@@ -60,6 +60,7 @@ public class DiffAndMemoryRulesTests
     [InlineData("Ship it via usps today.", "Ship it via UPS today.", "terminology", "Use ‘ups’ instead of ‘usps’.")]
     [InlineData("See you soon, Sam.", "See you soon; Sam!", "punctuation", "Use consistent punctuation in this context.")]
     [InlineData("see you soon.", "See you soon.", null, null)]
+    [InlineData("Ship it via ups today.", "Ship it via UPS today.", null, null)]
     [InlineData("Send the token now.", "Send the key now.", null, null)]
     [InlineData("Meet in room a1.", "Meet in room b2.", null, null)]
     [InlineData("The quick fox.", "The slow red fox.", null, null)]

@@ -173,6 +173,69 @@ public class RewriteJobsTests
     }
 
     [AvaloniaFact]
+    public async Task ServerFailureOfTheReviewRewriteOffersARetryThatAsksTheServerAgain()
+    {
+        await StartedAsync();
+        await SignInAsync();
+        var prompt = await Get<IApiService>().CreatePromptAsync("Pirate", "Talk like a pirate, arr.");
+        var settings = await Get<ISettingsService>().GetSettingsAsync();
+        try
+        {
+            await Get<IPromptService>().RefreshPromptsAsync(force: true);
+            settings.WritingStyle = prompt.Id;
+            await Get<ISettingsService>().SaveSettingsAsync(settings);
+            File.WriteAllText(WindowFile, "hello there");
+
+            Assert.True(StandInShell.PressKeys(CtrlShift, 'P'));
+            var error = await WindowAsync("Quavimex needs attention");
+            Assert.Contains("The server may be temporarily unavailable.", string.Join("\n", Texts(error)));
+            Click(Named<Button>(error, "Retry"));
+            Window? again = null;
+            await WaitUntilAsync(() => (again = OpenWindows.LastOrDefault(w => w.Title == "Quavimex needs attention")) is { } shown && shown != error);
+            Click(Named<Button>(again!, "Close"));
+
+            var dialog = await WindowAsync("Review rewrite");
+            await WaitUntilAsync(() => Texts(dialog).Contains("No result"));
+            Assert.False(Named<Button>(dialog, "Copy edited result").IsEnabled);
+            Click(Named<Button>(dialog, "Cancel"));
+            await WaitUntilAsync(Idle);
+        }
+        finally
+        {
+            settings.WritingStyle = "auto";
+            await Get<ISettingsService>().SaveSettingsAsync(settings);
+            await Get<IApiService>().DeletePromptAsync(prompt.Id);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ReplaceThatCannotWriteTheClipboardReportsTheErrorInsteadOfPasting()
+    {
+        await StartedAsync();
+        await SignInAsync();
+        File.WriteAllText(WindowFile, "we should  meet");
+        Assert.True(StandInShell.PressKeys(CtrlShift, 'P'));
+        var dialog = await WindowAsync("Review rewrite");
+        var improved = Named<TextBox>(dialog, "Editable rewrite result");
+        await WaitUntilAsync(() => improved.Text == "We should meet.");
+        var errors = StandInShell.Balloons.Count(balloon => balloon.Title == "Rewrite Error");
+
+        // Another app holds the clipboard: the stand-in clipboard's file can't be written.
+        var held = Directory.CreateDirectory(Path.Combine(Root, "standin", $"clipboard.txt.{Environment.ProcessId}.tmp"));
+        try
+        {
+            Click(Named<Button>(dialog, "Replace selected text"));
+            await WaitUntilAsync(() => StandInShell.Balloons.Count(balloon => balloon.Title == "Rewrite Error") > errors && Idle());
+        }
+        finally
+        {
+            held.Delete();
+        }
+        Assert.Equal("we should  meet", File.ReadAllText(WindowFile));
+        Assert.Empty(Feedback(await LastRewriteAsync()));
+    }
+
+    [AvaloniaFact]
     public async Task CustomInstructionsStyleAndSpeedSavedInSettingsReachTheRewriteRequest()
     {
         await StartedAsync();

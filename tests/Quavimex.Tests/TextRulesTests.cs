@@ -28,6 +28,9 @@ public class TextRulesTests
         var html = ClipboardHtmlHelper.NormalizeModelHtml(
             "```html\n<p onclick=\"x()\">Hi<script>alert(1)</script> <a href=\"javascript:bad()\">l</a></p>\n```");
         Assert.Equal("<p>Hi <a href=\"#\">l</a></p>", html);
+        // An embed never closes, a script may be left open, and an href may go unquoted.
+        Assert.Equal("<p>Hi x <a href=\"#\">l</a></p>", ClipboardHtmlHelper.NormalizeModelHtml(
+            "<p>Hi<embed src=\"a.swf\"><script> x <a href=javascript:bad()>l</a></p>"));
         Assert.Null(ClipboardHtmlHelper.NormalizeModelHtml("just text"));
     }
 

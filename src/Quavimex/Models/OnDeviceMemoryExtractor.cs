@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -47,7 +48,8 @@ public static class OnDeviceMemoryExtractor
         var replacement = SingleWordReplacement(generatedTokens, finalTokens);
         if (replacement is { } replacementPair &&
             SafeTerm(replacementPair.Generated) &&
-            SafeTerm(replacementPair.Final))
+            SafeTerm(replacementPair.Final) &&
+            !string.Equals(replacementPair.Generated, replacementPair.Final, StringComparison.OrdinalIgnoreCase))
         {
             var generatedTerm = replacementPair.Generated.ToLowerInvariant();
             var finalTerm = replacementPair.Final.ToLowerInvariant();
@@ -310,7 +312,8 @@ public static class OnDeviceMemoryExtractor
     }
 
     private static bool IsTermCharacter(char value) =>
-        char.IsLetter(value) || char.IsDigit(value) || value is '\'' or '’' or '-';
+        char.IsLetter(value) || char.IsDigit(value) || value is '\'' or '’' or '-' ||
+        char.GetUnicodeCategory(value) is UnicodeCategory.NonSpacingMark or UnicodeCategory.SpacingCombiningMark or UnicodeCategory.EnclosingMark;
 
     private static bool SafeTerm(string term)
     {

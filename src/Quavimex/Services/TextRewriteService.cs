@@ -1444,9 +1444,13 @@ namespace Quavimex.Services
                 // This service can be called from UI-thread tests or pipeline
                 // continuations on the UI thread. In both cases it must remain
                 // synchronous; synchronously waiting for a PostToUi callback
-                // would block the dispatcher that could create the message box.
-                _ = new ErrorDialog(errorMessage, recoveryActionText, recoveryAction).ShowAsync();
-                return false;
+                // would block the dispatcher that shows the message box, so a
+                // nested dispatcher frame runs until the dialog closes.
+                var shown = new ErrorDialog(errorMessage, recoveryActionText, recoveryAction).ShowAsync();
+                var frame = new Avalonia.Threading.DispatcherFrame();
+                shown.ContinueWith(_ => frame.Continue = false, TaskContinuationOptions.ExecuteSynchronously);
+                Avalonia.Threading.Dispatcher.UIThread.PushFrame(frame);
+                return shown.GetAwaiter().GetResult();
             }
 
             return App.RunOnUiThreadAsync(async () =>

@@ -1568,6 +1568,7 @@ public sealed class TextImprovementDialog
                 !string.IsNullOrWhiteSpace(variantResult.Candidate.DisplayText))
             {
                 SetGeneratedCandidate(variantResult.Candidate);
+                _hasMoreVariants = variantResult.HasMoreVariants;
                 HideStatus();
             }
             else
@@ -1663,7 +1664,7 @@ public sealed class TextImprovementDialog
         _progressBar.IsVisible = isLoading;
         _promptComboBox.IsEnabled = !isLoading && CanChangePromptSelection();
         _rewriteButton.IsEnabled = !isLoading;
-        _copyButton.IsEnabled = !isLoading;
+        _copyButton.IsEnabled = !isLoading && !string.IsNullOrWhiteSpace(_improvedTextBox.Text);
         _primaryButton.IsEnabled = !isLoading && !string.IsNullOrWhiteSpace(_improvedTextBox.Text);
         RefreshResultNavigator();
         

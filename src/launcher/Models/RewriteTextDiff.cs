@@ -327,12 +327,12 @@ public static class RewriteTextStats
         var delta = resultWords - originalWords;
         if (delta == 0)
         {
-            return FormattableString.Invariant($"{resultWords} words");
+            return FormattableString.Invariant($"{resultWords} {(resultWords == 1 ? "word" : "words")}");
         }
 
         var magnitude = Math.Abs(delta);
         var unit = magnitude == 1 ? "word" : "words";
         var direction = delta > 0 ? "more" : "fewer";
-        return FormattableString.Invariant($"{resultWords} words, {magnitude} {unit} {direction}");
+        return FormattableString.Invariant($"{resultWords} {(resultWords == 1 ? "word" : "words")}, {magnitude} {unit} {direction}");
     }
 }
