@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
+using Quavimex.Utilities;
 
 namespace Quavimex.Services
 {
@@ -55,9 +56,13 @@ namespace Quavimex.Services
                 {
                     break;
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Pipe server failed, continue listening
+                    // Pipe server failed: release this instance so a new one can be created,
+                    // report it, and pause before listening again.
+                    _pipeServer?.Dispose();
+                    AppLogger.Warn($"IPC pipe server failed: {ex.Message}", "IPC");
+                    await Task.Delay(500);
                 }
             }
         }

@@ -1533,7 +1533,12 @@ public class NotifyIconService : IDisposable
 
     public void ShowBalloonNotification(string title, string text, ToolTipIcon icon = ToolTipIcon.Info, int timeout = 3000)
     {
-        App.PostToUi(() => _notifyIcon?.ShowBalloonTip(timeout, title, text, icon));
+        App.PostToUi(() =>
+        {
+            // This balloon replaces any update notice, so a click on it must not install the update.
+            _updateNotificationActive = false;
+            _notifyIcon?.ShowBalloonTip(timeout, title, text, icon);
+        });
     }
 
     public void ShowBackgroundRunningNotification(bool force = false)

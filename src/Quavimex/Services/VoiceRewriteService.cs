@@ -291,7 +291,14 @@ namespace Quavimex.Services
             SetVoicePhase(starting: true);
             ResetVoiceAudioState(clearElapsed: false);
             UpdateVoiceDialog(TextImprovementDialogVoiceState.Preparing);
-            await _transcriptionService.StartListeningAsync(authToken);
+            try
+            {
+                await _transcriptionService.StartListeningAsync(authToken);
+            }
+            catch (Exception ex)
+            {
+                PresentVoiceError("Voice Transcription Failed", ex.Message);
+            }
         }
 
         public async Task RecordVoiceAgainAsync()
@@ -322,7 +329,14 @@ namespace Quavimex.Services
             CloseVoiceDialog();
             EnsureVoiceHud();
             UpdateVoiceDialog(TextImprovementDialogVoiceState.Preparing);
-            await _transcriptionService.StartListeningAsync(authToken);
+            try
+            {
+                await _transcriptionService.StartListeningAsync(authToken);
+            }
+            catch (Exception ex)
+            {
+                PresentVoiceError("Voice Transcription Failed", ex.Message);
+            }
         }
 
         public void CancelVoiceRecording()

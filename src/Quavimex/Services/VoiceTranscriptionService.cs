@@ -123,6 +123,8 @@ public class VoiceTranscriptionService : IVoiceTranscriptionService
     {
         if (string.IsNullOrWhiteSpace(authToken))
         {
+            lock (_stateLock)
+                _didComplete = false;
             Fail(VoiceTranscriptionErrorKind.TranscriptionSessionFailed, "Missing session token.");
             return;
         }

@@ -22,7 +22,7 @@ public static class AnimatedIconGenerator
 
             for (int i = 0; i < frameCount; i++)
             {
-                var bitmap = new Bitmap(iconSize.Width, iconSize.Height);
+                using var bitmap = new Bitmap(iconSize.Width, iconSize.Height);
                 using (var g = Graphics.FromImage(bitmap))
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -32,7 +32,7 @@ public static class AnimatedIconGenerator
                     {
                         Matrix33 = 0.7f
                     };
-                    var imageAttributes = new ImageAttributes();
+                    using var imageAttributes = new ImageAttributes();
                     imageAttributes.SetColorMatrix(colorMatrix);
 
                     g.DrawImage(baseBitmap,
@@ -53,6 +53,7 @@ public static class AnimatedIconGenerator
         catch (Exception ex)
         {
             AppLogger.Error($"Error generating animated icons: {ex.Message}", "App");
+            icons.Clear();
             for (int i = 0; i < frameCount; i++)
             {
                 icons.Add(baseIcon);
@@ -75,7 +76,7 @@ public static class AnimatedIconGenerator
             pen.StartCap = LineCap.Round;
             pen.EndCap = LineCap.Round;
 
-            var brush = new LinearGradientBrush(
+            using var brush = new LinearGradientBrush(
                 new PointF(centerX - radius, centerY - radius),
                 new PointF(centerX + radius, centerY + radius),
                 Color.FromArgb(255, 255, 255, 255),

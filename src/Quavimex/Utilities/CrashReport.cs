@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
@@ -48,7 +49,7 @@ public sealed record CrashReport(
 
         return new CrashReport(
             incidentId ?? Guid.NewGuid().ToString(),
-            now.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+            now.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             Clamp(appVersion, MaxShortLength),
             Clamp(osVersion, MaxShortLength),
             Clamp(top.GetType().FullName ?? top.GetType().Name, MaxShortLength),

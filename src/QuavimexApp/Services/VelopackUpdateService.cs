@@ -13,6 +13,7 @@ public class VelopackUpdateService : IUpdateService
     private UpdateManager? _updateManager;
     private bool _isCheckingForUpdates;
     private bool _isDownloading;
+    private readonly object _checkGate = new();
 
     public string? PendingVersion => _pendingUpdate?.TargetFullRelease?.Version?.ToString();
 
@@ -47,10 +48,13 @@ public class VelopackUpdateService : IUpdateService
 
     public async Task CheckForUpdatesAsync()
     {
-        if (_isCheckingForUpdates || _isDownloading)
-            return;
+        lock (_checkGate)
+        {
+            if (_isCheckingForUpdates || _isDownloading)
+                return;
 
-        _isCheckingForUpdates = true;
+            _isCheckingForUpdates = true;
+        }
         OnUpdateStatusChanged(UpdateStatus.Checking, "Checking for updates...");
 
         try
