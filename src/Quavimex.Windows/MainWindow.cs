@@ -1046,9 +1046,16 @@ public sealed class MainWindow : Window
         _settingsService.SettingsChanged += SettingsService_SettingsChanged;
         _promptService.PromptsChanged += PromptService_PromptsChanged;
         _promptsManagerPanel.Initialize(_promptService);
-        await LoadSettingsAsync().ConfigureAwait(true);
-        await _memoryPanel.InitializeAsync(_apiService).ConfigureAwait(true);
-        await _connectionsPanel.InitializeAsync(_integrationsService, _authService).ConfigureAwait(true);
+        try
+        {
+            await LoadSettingsAsync().ConfigureAwait(true);
+            await _memoryPanel.InitializeAsync(_apiService).ConfigureAwait(true);
+            await _connectionsPanel.InitializeAsync(_integrationsService, _authService).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            ShowStatus("Settings could not load", ex.Message, UiPalette.Warning);
+        }
     }
 
     private void OnClosing(object? sender, WindowClosingEventArgs e)
@@ -1391,16 +1398,30 @@ public sealed class MainWindow : Window
 
     private async void SignInButton_Click(object? sender, RoutedEventArgs e)
     {
-        await _authService.InitiateLoginAsync("login").ConfigureAwait(true);
-        await LoadSettingsAsync().ConfigureAwait(true);
+        try
+        {
+            await _authService.InitiateLoginAsync("login").ConfigureAwait(true);
+            await LoadSettingsAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            ShowStatus("Sign in failed", ex.Message, UiPalette.Warning);
+        }
     }
 
     private async void SignOutButton_Click(object? sender, RoutedEventArgs e)
     {
-        await _authService.SignOutAsync().ConfigureAwait(true);
-        _integrationsService?.Clear();
-        await LoadSettingsAsync().ConfigureAwait(true);
-        ShowStatus("Signed out", "Account credentials were removed from this device.", UiPalette.Accent);
+        try
+        {
+            await _authService.SignOutAsync().ConfigureAwait(true);
+            _integrationsService?.Clear();
+            await LoadSettingsAsync().ConfigureAwait(true);
+            ShowStatus("Signed out", "Account credentials were removed from this device.", UiPalette.Accent);
+        }
+        catch (Exception ex)
+        {
+            ShowStatus("Sign out failed", ex.Message, UiPalette.Warning);
+        }
     }
 
     private async void ShowOnboardingButton_Click(object? sender, RoutedEventArgs e)

@@ -89,6 +89,31 @@ public class OnboardingAndLearningTests
     }
 
     [AvaloniaFact]
+    public async Task OnboardingRefreshShowsTheStylesOfAnAccountSignedInMeanwhile()
+    {
+        await StartedAsync();
+        await Get<IAuthenticationService>().SignOutAsync();
+        try
+        {
+            var shown = Get<IOnboardingService>().ShowOnboardingAsync();
+            var window = await WindowAsync("Welcome to Quavimex");
+            await WaitUntilAsync(() => Texts(window).Contains("Load your prompts and workflows"));
+            await SignInAsync();
+            Click(Named<Button>(window, "Refresh"));
+            await WaitUntilAsync(() => ButtonWithText(window, "Formal") != null);
+            Assert.DoesNotContain("Load your prompts and workflows", Texts(window));
+            Click(Named<Button>(window, "Skip for now"));
+            await shown;
+        }
+        finally
+        {
+            foreach (var open in OpenWindows.Where(w => w.Title == "Welcome to Quavimex"))
+                open.Close();
+            await SignInAsync();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task EditedResultLearnsAfterDisclosureFromCloudAndOnDeviceDeclineSuppressesAutomaticSendsEvidence()
     {
         await StartedAsync();

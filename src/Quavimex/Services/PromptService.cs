@@ -286,7 +286,8 @@ public class PromptService : IPromptService, IDisposable
 
             AppLogger.Debug("Starting automatic prompt refresh", "API");
             _autoRefreshCancellation = new CancellationTokenSource();
-            _autoRefreshTask = Task.Run(() => AutoRefreshLoopAsync(_autoRefreshCancellation.Token));
+            var cancellationToken = _autoRefreshCancellation.Token;
+            _autoRefreshTask = Task.Run(() => AutoRefreshLoopAsync(cancellationToken));
         }
     }
 

@@ -253,7 +253,7 @@ public sealed class ConnectionsSettingsPanel
         grid.Children.Add(info);
         grid.Children.Add(Place(badge, 1));
         AutomationProperties.SetName(grid,
-            $"{source.Title}. {SourceSubtitle(source)}. {SourceMetaLine(source)}");
+            $"{(string.IsNullOrWhiteSpace(source.Title) ? source.ProviderDisplayName : source.Title)}. {SourceSubtitle(source)}. {SourceMetaLine(source)}");
         return UiPalette.Card(grid, new Thickness(14), UiPalette.SurfaceRaised);
     }
 

@@ -373,14 +373,15 @@ public sealed class OnboardingWindow
 
     private async void NextButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (_stepIndex == 0 && _selectedOption is not null)
+        var stepIndex = _stepIndex;
+        if (stepIndex == 0 && _selectedOption is not null)
         {
             await SaveSelectedOptionAsync(_selectedOption);
         }
 
-        if (_stepIndex < StepCount - 1)
+        if (stepIndex < StepCount - 1)
         {
-            GoToStep(_stepIndex + 1);
+            GoToStep(stepIndex + 1);
             return;
         }
 
@@ -655,7 +656,11 @@ public sealed class OnboardingWindow
         signInButton.Click += async (_, _) => await SignInAndRefreshAsync();
 
         var refreshButton = CreateButton("Refresh");
-        refreshButton.Click += async (_, _) => await RefreshRewriteOptionsAsync();
+        refreshButton.Click += async (_, _) =>
+        {
+            await RefreshRewriteOptionsAsync();
+            RefreshStep();
+        };
 
         var stack = new StackPanel { Spacing = 14 };
         stack.Children.Add(UiPalette.TextBlock("Load your prompts and workflows", 16, FontWeight.SemiBold));
