@@ -113,8 +113,7 @@ namespace Quavimex.Services
 
         private static Dictionary<string, AppRewriteTargetPreference> Targets(AppSettings settings)
         {
-            var targets = settings.AppRewriteTargets ??= new Dictionary<string, AppRewriteTargetPreference>(StringComparer.Ordinal);
-            return targets;
+            return settings.AppRewriteTargets ??= new Dictionary<string, AppRewriteTargetPreference>(StringComparer.Ordinal);
         }
     }
 }

@@ -303,13 +303,13 @@ namespace Quavimex.Services
                     return true;
                 }
 
-                var currentWorkspaceTarget = rewriteOption.ToTarget();
-                await TrackSelectedRewriteEventAsync("rewrite_preview_opened", instant, selectedContent, currentWorkspaceTarget);
-                await TrackSelectedRewriteEventAsync("rewrite_submitted", instant, selectedContent, currentWorkspaceTarget);
+                var requestedTarget = rewriteOption.ToTarget();
+                await TrackSelectedRewriteEventAsync("rewrite_preview_opened", instant, selectedContent, requestedTarget);
+                await TrackSelectedRewriteEventAsync("rewrite_submitted", instant, selectedContent, requestedTarget);
 
                 var reviewResult = await ShowTextImprovementDialogAsync(selectedContent, rewriteOption,
                     afterInitialResultAsync: dialog => PresentCoachingHintAsync(dialog, sourceContext, rewriteOption));
-                var resultTarget = reviewResult.Candidate?.RewriteTarget ?? currentWorkspaceTarget;
+                var resultTarget = reviewResult.Candidate?.RewriteTarget ?? requestedTarget;
                 if (reviewResult.Candidate != null && !string.IsNullOrWhiteSpace(reviewResult.Candidate.DisplayText))
                 {
                     await TrackSelectedRewriteEventAsync("rewrite_result_shown", instant, selectedContent, resultTarget,
@@ -910,15 +910,13 @@ namespace Quavimex.Services
                 {
                     HideProcessingFeedback();
                     var canRetry = false;
-                    var shouldRetry = false;
                     try
                     {
                         canRetry = HandleApiException(apiEx, true);
-                        shouldRetry = canRetry;
                     }
                     finally
                     {
-                        if (shouldRetry)
+                        if (canRetry)
                             ShowProcessingFeedback();
                     }
 
