@@ -192,8 +192,8 @@ public class PromptService : IPromptService, IDisposable
                 return;
             }
 
-            var refreshToken = await _authService.GetAccessTokenAsync();
-            if (string.IsNullOrWhiteSpace(refreshToken))
+            var accessToken = await _authService.GetAccessTokenAsync();
+            if (string.IsNullOrWhiteSpace(accessToken))
             {
                 AppLogger.Warn("Skipping prompt refresh because the user is not authenticated", "API");
                 return;
@@ -208,7 +208,7 @@ public class PromptService : IPromptService, IDisposable
             AppLogger.Debug($"PromptService: Retrieved {apiPrompts.Count} total prompts and {apiWorkflows.Count} workflows from API", "API");
 
             var currentToken = await _authService.GetAccessTokenAsync();
-            if (!string.Equals(refreshToken, currentToken, StringComparison.Ordinal))
+            if (!string.Equals(accessToken, currentToken, StringComparison.Ordinal))
             {
                 AppLogger.Warn("Discarding prompt refresh because authentication changed during the request", "API");
                 return;
