@@ -45,16 +45,16 @@ namespace Quavimex.Services
 
         public static string ToClipboardHtml(string fragment)
         {
-            var placeholderDocument = $"<html><body>\r\n{StartFragmentMarker}{fragment}{EndFragmentMarker}\r\n</body>\r\n</html>";
+            var htmlDocument = $"<html><body>\r\n{StartFragmentMarker}{fragment}{EndFragmentMarker}\r\n</body>\r\n</html>";
             var headerBase = "Version:0.9\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n";
             var header = string.Format(headerBase, 0, 0, 0, 0);
             var headerByteCount = Encoding.UTF8.GetByteCount(header);
             var startHtml = headerByteCount;
             var startFragment = startHtml + Encoding.UTF8.GetByteCount("<html><body>\r\n<!--StartFragment-->");
             var endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
-            var endHtml = headerByteCount + Encoding.UTF8.GetByteCount(placeholderDocument);
+            var endHtml = headerByteCount + Encoding.UTF8.GetByteCount(htmlDocument);
 
-            return string.Format(headerBase, startHtml, endHtml, startFragment, endFragment) + placeholderDocument;
+            return string.Format(headerBase, startHtml, endHtml, startFragment, endFragment) + htmlDocument;
         }
 
         public static string ToPlainText(string html)

@@ -141,9 +141,9 @@ public sealed record CrashReport(
 
         var type = method.DeclaringType;
         // Async state machines are reported as the method they wrap.
-        var state_match = type == null ? Match.Empty : AsyncStateMachine.Match(type.Name);
-        return state_match.Success && type!.DeclaringType != null
-            ? type.DeclaringType.FullName + "." + state_match.Groups[1].Value
+        var stateMachineMatch = type == null ? Match.Empty : AsyncStateMachine.Match(type.Name);
+        return stateMachineMatch.Success && type!.DeclaringType != null
+            ? type.DeclaringType.FullName + "." + stateMachineMatch.Groups[1].Value
             : type != null ? type.FullName + "." + method.Name : method.Name;
     }
 
