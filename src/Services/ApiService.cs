@@ -751,7 +751,7 @@ public class ApiService : IApiService
             _httpClient.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", token);
 
-            var endpoint = $"{BaseUrl}/api/prompts";
+            var endpoint = $"{BaseUrl}{PromptsEndpoint}";
             AppLogger.Debug($"Calling API: {endpoint}", "API");
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
