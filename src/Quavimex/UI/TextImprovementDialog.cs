@@ -721,9 +721,9 @@ public sealed class TextImprovementDialog
             ColumnSpacing = 18
         };
         textGrid.Children.Add(BuildTextPane(_options.OriginalHeader, _options.OriginalStatus, _originalTextBox, _originalDiffView, _originalMetadataText, liveOverlay: _voiceTranscriptView.View));
-        var centerPane = BuildTextPane(_options.ImprovedHeader, "Editable result", _improvedTextBox, _improvedDiffView, _improvedMetadataText, headerAccessory: _resultNavigator);
-        Grid.SetColumn(centerPane, 1);
-        textGrid.Children.Add(centerPane);
+        var improvedPane = BuildTextPane(_options.ImprovedHeader, "Editable result", _improvedTextBox, _improvedDiffView, _improvedMetadataText, headerAccessory: _resultNavigator);
+        Grid.SetColumn(improvedPane, 1);
+        textGrid.Children.Add(improvedPane);
         Grid.SetRow(textGrid, 3);
         root.Children.Add(textGrid);
 

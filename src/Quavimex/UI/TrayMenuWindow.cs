@@ -183,7 +183,7 @@ internal sealed class TrayMenuWindow
             Background = UiPalette.AccentSoft,
             ClipToBounds = true
         };
-        var logoLoaded = TryBuildLogoImage()
+        iconChip.Child = TryBuildLogoImage()
             ?? new TextBlock
             {
                 Text = "R",
@@ -193,7 +193,6 @@ internal sealed class TrayMenuWindow
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-        iconChip.Child = logoLoaded;
         header.Children.Add(iconChip);
 
         var titleStack = new StackPanel { Spacing = 0, VerticalAlignment = VerticalAlignment.Center };
@@ -514,7 +513,7 @@ internal sealed class TrayMenuWindow
         var compactActionCount = model.Sections
             .Where(section => !IsStylesSection(section))
             .Sum(section => section.Actions.Count);
-        var nonStyleSectionCount = model.Sections.Count(section => section.Actions.Count > 0);
+        var nonEmptySectionCount = model.Sections.Count(section => section.Actions.Count > 0);
         var styleSectionCount = model.Sections.Count(IsStylesSection);
         var subtitleActionCount = model.Sections
             .Where(section => !IsStylesSection(section))
@@ -522,7 +521,7 @@ internal sealed class TrayMenuWindow
         var bottomPadding = MenuPaddingBottom + 2;
         var speedHeight = model.Speed is null ? 0 : SpeedControlEstimatedHeight + DividerEstimatedHeight;
         var estimated = MenuPaddingTop + HeaderEstimatedHeight + speedHeight +
-                        (nonStyleSectionCount * DividerEstimatedHeight) +
+                        (nonEmptySectionCount * DividerEstimatedHeight) +
                         (styleSectionCount * StylePickerEstimatedHeight) +
                         (compactActionCount * ActionEstimatedHeight) +
                         (subtitleActionCount * ActionSubtitleExtraHeight) + bottomPadding + ScrollFitBuffer;
@@ -598,15 +597,15 @@ internal sealed class TrayMenuWindow
 
         grid.Children.Add(BuildIconChip(action.Glyph, accent: action.IsChecked, size: 24));
 
-        var textStack = UiPalette.TextBlock(action.Text, 13, action.IsChecked ? FontWeight.SemiBold : FontWeight.Normal, null);
-        textStack.TextWrapping = TextWrapping.NoWrap;
-        textStack.TextTrimming = TextTrimming.CharacterEllipsis;
-        textStack.VerticalAlignment = VerticalAlignment.Center;
+        var titleText = UiPalette.TextBlock(action.Text, 13, action.IsChecked ? FontWeight.SemiBold : FontWeight.Normal, null);
+        titleText.TextWrapping = TextWrapping.NoWrap;
+        titleText.TextTrimming = TextTrimming.CharacterEllipsis;
+        titleText.VerticalAlignment = VerticalAlignment.Center;
 
         if (string.IsNullOrWhiteSpace(action.Subtitle))
         {
-            Grid.SetColumn(textStack, 1);
-            grid.Children.Add(textStack);
+            Grid.SetColumn(titleText, 1);
+            grid.Children.Add(titleText);
         }
         else
         {
@@ -619,7 +618,7 @@ internal sealed class TrayMenuWindow
                 Spacing = 1,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            textPanel.Children.Add(textStack);
+            textPanel.Children.Add(titleText);
             textPanel.Children.Add(subtitle);
             Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);

@@ -49,11 +49,11 @@ public sealed class OnboardingWindow
     private readonly HashSet<string> _pendingStarterRuleIds = new(StringComparer.Ordinal);
     private List<RewriteOption> _rewriteOptions;
     private RewriteOption? _selectedOption;
-    private bool _isRewriting;
+    private bool _isSigningIn;
     private bool _completed;
     private int _stepIndex;
     private string _sampleInput = SampleText;
-    private string _sampleOutput = string.Empty;
+    private string _practicedShortcutTitle = string.Empty;
     private string _rewriteStatus = "Select the sample text, then press Fast improve or Review rewrite.";
     private IBrush _rewriteStatusBrush = UiPalette.MutedText;
     private TextBox? _sampleTextBox;
@@ -61,7 +61,7 @@ public sealed class OnboardingWindow
     private IReadOnlyList<StarterRule> _starterRules = Array.Empty<StarterRule>();
     private string? _starterRuleStatus;
 
-    private bool HasCompletedSampleRewrite => !string.IsNullOrWhiteSpace(_sampleOutput);
+    private bool HasCompletedSampleRewrite => !string.IsNullOrWhiteSpace(_practicedShortcutTitle);
 
     private void TextRewriteService_RewriteAccepted(object? sender, EventArgs args)
     {
@@ -79,7 +79,7 @@ public sealed class OnboardingWindow
     {
         App.PostToUi(() =>
         {
-            _sampleOutput = ShortcutActionTitle(action);
+            _practicedShortcutTitle = ShortcutActionTitle(action);
             _rewriteStatus = action == AppHotkeyAction.InstantRewrite
                 ? "Fast improve replaced the sample. That is the whole loop: select, press, keep writing."
                 : "Review rewrite accepted. That is the whole loop: select, press, choose, keep writing.";
@@ -460,9 +460,9 @@ public sealed class OnboardingWindow
 
     private void RefreshFooter()
     {
-        _backButton.IsEnabled = _stepIndex > 0 && !_isRewriting;
-        _skipButton.IsEnabled = !_isRewriting;
-        _nextButton.IsEnabled = !_isRewriting && _stepIndex switch
+        _backButton.IsEnabled = _stepIndex > 0 && !_isSigningIn;
+        _skipButton.IsEnabled = !_isSigningIn;
+        _nextButton.IsEnabled = !_isSigningIn && _stepIndex switch
         {
             0 => _selectedOption is not null,
             1 => HasCompletedSampleRewrite,
@@ -475,7 +475,7 @@ public sealed class OnboardingWindow
             _ => "Next"
         };
 
-        _secondaryButton.IsEnabled = !_isRewriting;
+        _secondaryButton.IsEnabled = !_isSigningIn;
         _secondaryButton.IsVisible = true;
         _secondaryButton.Content = _stepIndex switch
         {
@@ -880,9 +880,9 @@ public sealed class OnboardingWindow
         string body,
         AppHotkeyAction action)
     {
-        var expectedOutput = ShortcutActionTitle(action);
+        var actionTitle = ShortcutActionTitle(action);
         var isComplete = HasCompletedSampleRewrite &&
-            string.Equals(_sampleOutput, expectedOutput, StringComparison.Ordinal);
+            string.Equals(_practicedShortcutTitle, actionTitle, StringComparison.Ordinal);
         var stack = new StackPanel { Spacing = 10 };
         var header = new Grid
         {
@@ -933,9 +933,9 @@ public sealed class OnboardingWindow
 
     private Control BuildCompletionCard()
     {
-        var outputText = string.IsNullOrWhiteSpace(_sampleOutput)
+        var outputText = string.IsNullOrWhiteSpace(_practicedShortcutTitle)
             ? "You can finish now and run your first rewrite from the tray."
-            : $"You practiced {_sampleOutput}. The same selected style stays current across Settings, tray menus, and hotkeys.";
+            : $"You practiced {_practicedShortcutTitle}. The same selected style stays current across Settings, tray menus, and hotkeys.";
 
         var stack = new StackPanel { Spacing = 7 };
         stack.Children.Add(UiPalette.TextBlock("You are ready", 17, FontWeight.SemiBold));
@@ -954,7 +954,7 @@ public sealed class OnboardingWindow
 
     private async Task SignInAndRefreshAsync()
     {
-        _isRewriting = true;
+        _isSigningIn = true;
         _rewriteStatus = "Opening sign in...";
         _rewriteStatusBrush = UiPalette.MutedText;
         RefreshStep();
@@ -975,7 +975,7 @@ public sealed class OnboardingWindow
         }
         finally
         {
-            _isRewriting = false;
+            _isSigningIn = false;
             RefreshStep();
         }
     }
@@ -1097,7 +1097,7 @@ public sealed class OnboardingWindow
 
     private static Control BuildIconTile(string glyph, IBrush background, double size = 40)
     {
-        var grid = new Border
+        return new Border
         {
             Width = size,
             Height = size,
@@ -1105,8 +1105,6 @@ public sealed class OnboardingWindow
             Background = background,
             Child = IconText(glyph, 15)
         };
-
-        return grid;
     }
 
     private static Button CreateButton(string text, bool accent = false)
