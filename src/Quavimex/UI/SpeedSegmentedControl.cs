@@ -36,7 +36,7 @@ internal sealed class SpeedSegmentedControl
         double segmentFontSize = 12)
     {
         _onSelect = onSelect;
-        _selected = selected ?? RewriteReasoningEffort.TerraMedium;
+        _selected = selected ?? RewriteSpeedPresets.BackendDefault;
         _subtitle = UiPalette.TextBlock(
             RewriteSpeedPresets.Subtitle(_selected),
             11,
@@ -56,7 +56,7 @@ internal sealed class SpeedSegmentedControl
 
     public void SetSelected(RewriteReasoningEffort? effort)
     {
-        _selected = effort ?? RewriteReasoningEffort.TerraMedium;
+        _selected = effort ?? RewriteSpeedPresets.BackendDefault;
         RefreshSegments();
     }
 
@@ -77,7 +77,7 @@ internal sealed class SpeedSegmentedControl
             {
                 new TextBlock
                 {
-                    Text = "\uE916",
+                    Text = RewriteSpeedPresets.HeaderGlyph,
                     FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = headerFontSize,
                     Foreground = UiPalette.MutedText,
@@ -189,11 +189,11 @@ internal sealed class SpeedSegmentedControl
         foreach (var (presetKey, button) in _segments)
         {
             var isSelected = presetKey == _selected;
-            button.Background = isSelected ? (IBrush?)UiPalette.AccentSoft : Brushes.Transparent;
+            button.Background = isSelected ? UiPalette.AccentSoft : Brushes.Transparent;
             if (button.Content is TextBlock label)
             {
                 label.FontWeight = isSelected ? FontWeight.SemiBold : FontWeight.Normal;
-                label.Foreground = isSelected ? (IBrush)UiPalette.Accent : UiPalette.Text;
+                label.Foreground = isSelected ? UiPalette.Accent : UiPalette.Text;
             }
         }
     }
