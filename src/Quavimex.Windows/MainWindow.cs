@@ -493,14 +493,14 @@ public sealed class MainWindow : Window
             UiPalette.Card(styleStack, new Thickness(22), UiPalette.Surface)));
 
         panel.Children.Add(Anchor("speed", BuildSpeedPanel()));
-        panel.Children.Add(Anchor("target-preferences", BuildPerAppMemoryPanel()));
+        panel.Children.Add(Anchor("target-preferences", BuildTargetPreferencesPanel()));
         panel.Children.Add(Anchor("auto-context", BuildAutoContextPanel()));
         panel.Children.Add(Anchor("coaching", BuildCoachingTipsPanel()));
         panel.Children.Add(Anchor("prompts", _promptsManagerPanel.View));
         return panel;
     }
 
-    private Control BuildPerAppMemoryPanel()
+    private Control BuildTargetPreferencesPanel()
     {
         var layout = new Grid
         {
@@ -769,7 +769,9 @@ public sealed class MainWindow : Window
         };
         activePill.Children.Add(IconText("\uE73E", 12));
         activePill.Children.Add(UiPalette.TextBlock("Live", 12, FontWeight.SemiBold, UiPalette.Accent));
-        var pill = UiPalette.Pill(activePill, null); pill.VerticalAlignment = VerticalAlignment.Top; Grid.SetColumn(pill, 1);
+        var pill = UiPalette.Pill(activePill, null);
+        pill.VerticalAlignment = VerticalAlignment.Top;
+        Grid.SetColumn(pill, 1);
         layout.Children.Add(pill);
 
         return UiPalette.Card(layout, new Thickness(22), UiPalette.SurfaceRaised);
@@ -1023,6 +1025,7 @@ public sealed class MainWindow : Window
         Grid.SetRow(control, row);
         return control;
     }
+
     private async void OnOpened(object? sender, EventArgs e)
     {
         if (_loaded)
@@ -1475,7 +1478,7 @@ public sealed class MainWindow : Window
             return;
         }
 
-        if (e.Key.ToString() == "Escape")
+        if (e.Key == Key.Escape)
         {
             _recordingShortcutAction = null;
             ShowStatus("Shortcut cancelled", "No changes were made.", UiPalette.Accent);

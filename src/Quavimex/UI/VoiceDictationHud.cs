@@ -325,7 +325,7 @@ public sealed class VoiceDictationHud
     }
 
     private static string StatusTextFor(TextImprovementDialogVoiceState state)
-        {
+    {
         return state switch
         {
             TextImprovementDialogVoiceState.Recording => "Recording",
@@ -339,7 +339,7 @@ public sealed class VoiceDictationHud
     }
 
     private static string SubtitleFor(TextImprovementDialogVoiceState state)
-        {
+    {
         return state switch
         {
             TextImprovementDialogVoiceState.Recording => "Listening for dictation.",
@@ -353,7 +353,7 @@ public sealed class VoiceDictationHud
     }
 
     private static IBrush AccentBrushFor(TextImprovementDialogVoiceState state)
-        {
+    {
         return state switch
         {
             TextImprovementDialogVoiceState.Error => UiPalette.Danger,
