@@ -216,14 +216,7 @@ namespace Quavimex.Services
             EnsureVoiceHud();
             UpdateVoiceDialog(TextImprovementDialogVoiceState.Preparing);
 
-            try
-            {
-                await _transcriptionService.StartListeningAsync(authToken);
-            }
-            catch (Exception ex)
-            {
-                PresentVoiceError("Voice Transcription Failed", ex.Message);
-            }
+            await StartListeningOrPresentErrorAsync(authToken);
         }
 
         public void StopVoiceRecording()
@@ -291,14 +284,7 @@ namespace Quavimex.Services
             SetVoicePhase(starting: true);
             ResetVoiceAudioState(clearElapsed: false);
             UpdateVoiceDialog(TextImprovementDialogVoiceState.Preparing);
-            try
-            {
-                await _transcriptionService.StartListeningAsync(authToken);
-            }
-            catch (Exception ex)
-            {
-                PresentVoiceError("Voice Transcription Failed", ex.Message);
-            }
+            await StartListeningOrPresentErrorAsync(authToken);
         }
 
         public async Task RecordVoiceAgainAsync()
@@ -329,14 +315,7 @@ namespace Quavimex.Services
             CloseVoiceDialog();
             EnsureVoiceHud();
             UpdateVoiceDialog(TextImprovementDialogVoiceState.Preparing);
-            try
-            {
-                await _transcriptionService.StartListeningAsync(authToken);
-            }
-            catch (Exception ex)
-            {
-                PresentVoiceError("Voice Transcription Failed", ex.Message);
-            }
+            await StartListeningOrPresentErrorAsync(authToken);
         }
 
         public void CancelVoiceRecording()
@@ -783,6 +762,11 @@ namespace Quavimex.Services
             ResetVoiceAudioState(clearElapsed: false);
             UpdateVoiceDialog(TextImprovementDialogVoiceState.Preparing);
 
+            await StartListeningOrPresentErrorAsync(authToken);
+        }
+
+        private async Task StartListeningOrPresentErrorAsync(string authToken)
+        {
             try
             {
                 await _transcriptionService.StartListeningAsync(authToken);
