@@ -325,14 +325,15 @@ public static class RewriteTextStats
         var originalWords = WordCount(original);
         var resultWords = WordCount(result);
         var delta = resultWords - originalWords;
+        var resultSummary = FormattableString.Invariant($"{resultWords} {(resultWords == 1 ? "word" : "words")}");
         if (delta == 0)
         {
-            return FormattableString.Invariant($"{resultWords} {(resultWords == 1 ? "word" : "words")}");
+            return resultSummary;
         }
 
         var magnitude = Math.Abs(delta);
         var unit = magnitude == 1 ? "word" : "words";
         var direction = delta > 0 ? "more" : "fewer";
-        return FormattableString.Invariant($"{resultWords} {(resultWords == 1 ? "word" : "words")}, {magnitude} {unit} {direction}");
+        return FormattableString.Invariant($"{resultSummary}, {magnitude} {unit} {direction}");
     }
 }
